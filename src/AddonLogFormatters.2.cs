@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using Addon.Common.Utilities;
-using Addon.Common.UtilitiesV2;
+using static Addon.Common.Utilities;
+using static Addon.Common.UtilitiesV2;
 using Addon.Interfaces.V2;
 using AddOn.Interfaces.V1;
 using IReaverAdapter.V1;
@@ -18,7 +18,7 @@ public static partial class AddonLogFormatters
         {
             // Hardware-id values come from the whole flattened tree, not just the filtered system
             // devices, so a matching device anywhere in the tree counts.
-            IEnumerable<string> propertyValues = SeqModule.Concat(SeqModule.Map(new LowercasedPropertyValues(), SeqModule.Filter(new IsWinPrimaryHardwareIdProperty(), SeqModule.Concat(SeqModule.Map(new FlattenDeviceTreeProperties(), flatDeviceTree)))));
+            IEnumerable<string> propertyValues = SeqModule.Concat<IEnumerable<string>, string>(SeqModule.Map(new LowercasedPropertyValues(), SeqModule.Filter(new IsWinPrimaryHardwareIdProperty(), SeqModule.Concat<IEnumerable<DevicePropertyV1>, DevicePropertyV1>(SeqModule.Map(new FlattenDeviceTreeProperties(), flatDeviceTree)))));
 
             IEnumerable<string> hardwareIdValues = propertyValues;
 
@@ -30,7 +30,7 @@ public static partial class AddonLogFormatters
             {
                 // The install reason is written only on the two success paths. Every DoNotTrigger
                 // return leaves the store untouched.
-                appstate.AddEntry("addon.HRZN.PerKey.KB.FW.V20.reason", "install");
+                appstate.AddEntry("addon.GALDAVIK.PerKey.KB.FW.V20.reason", "install");
                 return FSharpChoice<string, ChoiceMessage>.NewChoice1Of2("horizon_15");
             }
 
@@ -42,7 +42,7 @@ public static partial class AddonLogFormatters
 
                 if (hardwareIdMatch != null)
                 {
-                    appstate.AddEntry("addon.HRZN.PerKey.KB.FW.V20.reason", "install");
+                    appstate.AddEntry("addon.GALDAVIK.PerKey.KB.FW.V20.reason", "install");
                     return FSharpChoice<string, ChoiceMessage>.NewChoice1Of2("horizon_17");
                 }
             }
@@ -81,7 +81,7 @@ public static partial class AddonLogFormatters
 
         public override FSharpChoice<string, ChoiceMessage> Invoke(Unit unit)
         {
-            IEnumerable<string> propertyValues = SeqModule.Concat(SeqModule.Map(new PropertyValuesLowercased(), SeqModule.Filter(new IsT1ProductProperty(), (SeqModule.Concat(SeqModule.Map(new FlattenDeviceProperties(), systemDevices))))));
+            IEnumerable<string> propertyValues = SeqModule.Concat<IEnumerable<string>, string>(SeqModule.Map(new PropertyValuesLowercased(), SeqModule.Filter(new IsT1ProductProperty(), (SeqModule.Concat<IEnumerable<DevicePropertyV1>, DevicePropertyV1>(SeqModule.Map(new FlattenDeviceProperties(), systemDevices))))));
 
             IEnumerable<string> t1ProductValues = propertyValues;
 
@@ -220,7 +220,7 @@ public static partial class AddonLogFormatters
             DeviceTreeLoader continuation = new DeviceTreeLoader(loadParameters, appstate);
 
             // Only the presence of the max entry matters here. Its stored value is never read.
-            bool isMax = appstate.RequestEntry("addon.HRZN.PerKey.KB.FW.V20.max") != null;
+            bool isMax = appstate.RequestEntry("addon.GALDAVIK.PerKey.KB.FW.V20.max") != null;
 
             FSharpChoice<Unit, ChoiceMessage> elseChoice;
 
@@ -267,7 +267,7 @@ public static partial class AddonLogFormatters
 
             // The complete flag is checked before the max flag, so a device that has both reports
             // "complete".
-            bool isComplete = appstate.RequestEntry("addon.HRZN.PerKey.KB.FW.V20.complete") != null;
+            bool isComplete = appstate.RequestEntry("addon.GALDAVIK.PerKey.KB.FW.V20.complete") != null;
 
             FSharpChoice<Unit, ChoiceMessage> elseChoice;
 

@@ -36,7 +36,7 @@ public static partial class AddonLogFormatters
         // The process exit code is always reported first, before the stored code or the log files
         // are consulted, so telemetry keeps the raw exit code even when a stored value replaces it
         // later.
-        Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new jv(hiddenAddon, action, message, returnCode, details), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new jw(), ParameterStateV2.PostAndReply<Microsoft.FSharp.Core.FSharpOption<LoadParametersV2>>(new jx(), null)));
+        Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AddonActionClosureState(hiddenAddon, action, returnCode, details), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AdapterPairFromParams(), ParameterStateV2.PostAndReply<Microsoft.FSharp.Core.FSharpOption<LoadParametersV2>>(new GetAdaptersMsgFactory(), null)));
 
         Microsoft.FSharp.Core.FSharpOption<string> storedExitCode = appstate.RequestEntry("addon.GALDAVIK.PerKey.KB.FW.V20.qa.exit.code");
         // A stored exit code in app state takes precedence; only when none is stored is the
@@ -53,7 +53,7 @@ public static partial class AddonLogFormatters
             // log they stay absent.
             details = Microsoft.FSharp.Core.OptionModule.Map<string, Microsoft.FSharp.Collections.FSharpMap<string, string>>(new jz(), outputLog);
             action = AddonActionStrings.TaskComplete;
-            Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new kl(hiddenAddon, returnCode, details, action), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new km(), ParameterStateV2.PostAndReply<Microsoft.FSharp.Core.FSharpOption<LoadParametersV2>>(new kn(), null)));
+            Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AddonActionClosureState(hiddenAddon, action, returnCode, details), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AdapterPairFromParams(), ParameterStateV2.PostAndReply<Microsoft.FSharp.Core.FSharpOption<LoadParametersV2>>(new GetAdaptersMsgFactory(), null)));
             // The completion flag is written only on the success path; checkTriggering reads it
             // through CompleteEntryCheck, so skipping this write would let the update trigger
             // again on the next run.
@@ -61,7 +61,7 @@ public static partial class AddonLogFormatters
             action = AddonActionStrings.SetAppstateValue;
             Microsoft.FSharp.Core.FSharpOption<string> completeValue = Microsoft.FSharp.Core.FSharpOption<string>.Some("complete");
             Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Collections.FSharpMap<string, string>> noDetails = null;
-            Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new kx(hiddenAddon, action, completeValue, noDetails), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new ky(), ParameterStateV2.PostAndReply<Microsoft.FSharp.Core.FSharpOption<LoadParametersV2>>(new kz(), null)));
+            Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AddonActionClosureState(hiddenAddon, action, completeValue, noDetails), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AdapterPairFromParams(), ParameterStateV2.PostAndReply<Microsoft.FSharp.Core.FSharpOption<LoadParametersV2>>(new GetAdaptersMsgFactory(), null)));
             return;
         }
 
@@ -69,10 +69,10 @@ public static partial class AddonLogFormatters
         // Both values are printed with "%A", so an absent option and a present one render
         // differently, for example a missing output log next to a return code of "1".
         Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, string>> formatter = Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, string>>>(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, string>>, Microsoft.FSharp.Core.Unit, string, string, Tuple<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpOption<string>>>("%A : %A"));
-        message = Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpOption<string>>.InvokeFast<string>(new lb(formatter), returnCode, outputLog);
+        message = Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpOption<string>>.InvokeFast<string>(formatter, returnCode, outputLog);
         Microsoft.FSharp.Core.FSharpOption<string> parsedValue = Microsoft.FSharp.Core.FSharpOption<string>.Some(message);
         details = null;
-        Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new ll(hiddenAddon, action, message, parsedValue, details), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new lm(), ParameterStateV2.PostAndReply<Microsoft.FSharp.Core.FSharpOption<LoadParametersV2>>(new ln(), null)));
+        Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AddonActionClosureState(hiddenAddon, action, parsedValue, details), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AdapterPairFromParams(), ParameterStateV2.PostAndReply<Microsoft.FSharp.Core.FSharpOption<LoadParametersV2>>(new GetAdaptersMsgFactory(), null)));
     }
 
     /// <summary> 
@@ -81,7 +81,7 @@ public static partial class AddonLogFormatters
     [Serializable]
     public class FirmwareAddon : HiddenAddonBase.V1_2
     {
-        internal TestInterface.IHelper mHelper;
+        internal TestInterface.IHelper mHelper = new RestartVerifier();
 
         public override Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.FSharpOption<string>, ChoiceMessage> verification(IAppStateDataStoreAdapterV1 appstate, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> logger)
         {
@@ -235,6 +235,13 @@ public static partial class AddonLogFormatters
     {
         internal DeviceFilter()
         {
+        }
+
+        /// <summary>A system device: its device class, lowercased, is "system".</summary>
+        public override bool Invoke(DeviceV1 device)
+        {
+            Microsoft.FSharp.Core.FSharpOption<string> deviceClass = Microsoft.FSharp.Core.OptionModule.Map<string, string>(new LowercaseText(), device.deviceClass);
+            return deviceClass != null && string.Equals(deviceClass.Value, "system");
         }
     }
 

@@ -7,8 +7,8 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using AddOn.Interfaces.V1;
 using Addon.Interfaces.V2;
-using Addon.Common.Utilities;
-using Addon.Common.UtilitiesV2;
+using static Addon.Common.Utilities;
+using static Addon.Common.UtilitiesV2;
 
 public static partial class AddonLogFormatters
 {
@@ -449,6 +449,32 @@ public static partial class AddonLogFormatters
             this.action = action;
             this.details = details;
             this.metaData = metaData;
+        }
+
+        /// <summary>
+        /// Logs "action: details - meta" (each part only when present) at Info, then tracks the
+        /// action with the raw options.
+        /// </summary>
+        public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+        {
+            ITelemetryAdapterV1 telemetryAdapter = tupledArg.Item1;
+            ILoggerAdapterV1 loggerAdapter = tupledArg.Item2;
+            string id = this.hiddenAddon.Id;
+            int version = this.hiddenAddon.Version;
+            FSharpOption<string> meta = OptionModule.Map<FSharpMap<string, string>, string>(new JoinMetaPairsAlt(), this.metaData);
+            string line = this.action.ToString();
+            if (this.details != null && meta != null)
+            {
+                line = FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringFuncBinder(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"))), line, this.details.Value, meta.Value);
+            }
+            else if (this.details != null || meta != null)
+            {
+                FSharpFunc<string, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>(this.details != null ? "%s: %s" : "%s - %s"));
+                line = FSharpFunc<string, string>.InvokeFast<string>(new StringFuncBinderFourth(format), line, this.details != null ? this.details.Value : meta.Value);
+            }
+            loggerAdapter.Info(id, version, line);
+            telemetryAdapter.TrackAddonAction(id, version, this.action.ToString(), this.details, this.metaData);
+            return null;
         }
     }
 }

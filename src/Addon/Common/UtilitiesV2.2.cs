@@ -107,6 +107,11 @@ namespace Addon.Common
             {
                 this.reaver = reaver;
             }
+
+            public override FSharpOption<Version> Invoke(Unit unitVar)
+            {
+                return reaver.GetVersion();
+            }
         }
 
         /// <summary>
@@ -382,6 +387,36 @@ namespace Addon.Common
                 this.metaData = metaData;
                 this.addon = addon;
             }
+
+            /// <summary>
+            /// Logs "action: details - meta" (each part only when present) at Info, then tracks the
+            /// action with the raw options.
+            /// </summary>
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
+            {
+                ITelemetryAdapterV1 telemetry = adapters.Item1;
+                ILoggerAdapterV1 logger = adapters.Item2;
+                // Id and Version are read by name, as the generic F# original did.
+                string id = ((dynamic)addon).Id;
+                int version = ((dynamic)addon).Version;
+                FSharpOption<string> meta = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataSerializer(), metaData);
+                string line = action.ToString();
+                if (details != null && meta != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string, string>(new StringFuncFactoryCurried(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"))), line, details.Value, meta.Value);
+                }
+                else if (details != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string>(new ComposedStringFuncFactory(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))), line, details.Value);
+                }
+                else if (meta != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string>(new StringFuncFactory2(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s - %s"))), line, meta.Value);
+                }
+                logger.Info(id, version, line);
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
+            }
         }
 
         /// <summary>
@@ -541,6 +576,31 @@ namespace Addon.Common
                 this.addon = addon;
                 this.level = level;
                 this.msg = msg;
+            }
+
+            /// <summary>
+            /// Writes msg through the logger method of the level; an unknown level is written as an
+            /// error.
+            /// </summary>
+            public override Unit Invoke(ILoggerAdapterV1 logger)
+            {
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> writer;
+                switch (level.Tag)
+                {
+                    case Utilities.LogLevel.Tags.Warn:
+                        writer = new WarnLogInvoker2(logger);
+                        break;
+                    case Utilities.LogLevel.Tags.Info:
+                        writer = new InfoLogInvoker2(logger);
+                        break;
+                    case Utilities.LogLevel.Tags.Debug:
+                        writer = new DebugLogInvoker2(logger);
+                        break;
+                    default:
+                        writer = new ErrorLogInvoker2(logger);
+                        break;
+                }
+                return writer.Invoke((string)((dynamic)addon).Id, (int)((dynamic)addon).Version, msg);
             }
         }
     }

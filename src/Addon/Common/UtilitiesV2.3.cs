@@ -10,14 +10,46 @@ using System.Net.Http;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
-using static Utilities;
+using static Addon.Common.Utilities;
 using static Addon.Common.UtilitiesV1;
 namespace Addon.Common
 {
     public static partial class UtilitiesV2
     {
+    [Serializable]
     internal sealed partial class ResponseStatusHandler : FSharpFunc<HttpResponseMessage, FSharpChoice<Unit, ChoiceOverload<Unit>>>
     {
+        public AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate;
+        public Utilities.ResumeDownloaderResources downloaderResources;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public FSharpTypeFunc writeHelper;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public FSharpTypeFunc tryDeleteBaseDir;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public FSharpTypeFunc verifyFile;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public FSharpOption<string> cachedContentLength;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public FSharpOption<string> cachedEtag;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public Guid requestGuid;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+        internal ResponseStatusHandler(AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData)
+        {
+            this.appstate = appstate;
+            this.downloaderResources = downloaderResources;
+            this.logAndTrack = logAndTrack;
+            this.writeHelper = writeHelper;
+            this.tryDeleteBaseDir = tryDeleteBaseDir;
+            this.verifyFile = verifyFile;
+            this.cachedContentLength = cachedContentLength;
+            this.cachedEtag = cachedEtag;
+            this.requestGuid = requestGuid;
+            this.defaultMetaData = defaultMetaData;
+        }
         public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(HttpResponseMessage response)
         {
             // Dispatch on the status alone: 200 goes to the full-file handler, 206 to the partial

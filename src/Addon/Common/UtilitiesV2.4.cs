@@ -364,7 +364,28 @@ namespace Addon.Common
 
             public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tuple)
             {
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                ITelemetryAdapterV1 telemetry = tuple.Item1;
+                ILoggerAdapterV1 logger = tuple.Item2;
+                // Id and Version are read by name, as the generic F# original did.
+                string id = ((dynamic)addon).Id;
+                int version = ((dynamic)addon).Version;
+                FSharpOption<string> meta = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoiner4(), metaData);
+                string line = action.ToString();
+                if (details != null && meta != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringPartialFour(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"))), line, details.Value, meta.Value);
+                }
+                else if (details != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string>(new CurriedStringPartialTwo(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))), line, details.Value);
+                }
+                else if (meta != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string>(new CurriedStringPartialFive(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s - %s"))), line, meta.Value);
+                }
+                logger.Info(id, version, line);
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
             }
         }
 

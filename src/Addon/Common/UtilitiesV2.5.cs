@@ -16,6 +16,8 @@ namespace Addon.Common
     {
         internal sealed partial class CurriedStringPair : FSharpFunc<string, FSharpFunc<string, string>>
         {
+            public FSharpFunc<string, FSharpFunc<string, string>> Inner;
+
             internal CurriedStringPair(FSharpFunc<string, FSharpFunc<string, string>> inner)
             {
                 this.Inner = inner;
@@ -28,8 +30,8 @@ namespace Addon.Common
             {
                 FSharpFunc<string, string> rest = Inner.Invoke(first);
                 // Wraps the partially applied printer so the second argument is applied through
-                // zr.
-                return new zr(rest);
+                // StringForwarder.
+                return new StringForwarder(rest);
             }
         }
 
@@ -195,9 +197,26 @@ namespace Addon.Common
             {
                 ITelemetryAdapterV1 telemetry = adapters.Item1;
                 ILoggerAdapterV1 logger = adapters.Item2;
-                // Every call ends in this throw, so the telemetry call is never reached and the
-                // fetched adapters go unused.
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                // Id and Version are read by name, as the generic F# original did.
+                string id = ((dynamic)addon).Id;
+                int version = ((dynamic)addon).Version;
+                FSharpOption<string> meta = OptionModule.Map<FSharpMap<string, string>, string>(new MetaMapJoiner(), metaData);
+                string line = action.ToString();
+                if (details != null && meta != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringFuncChain(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"))), line, details.Value, meta.Value);
+                }
+                else if (details != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string>(new ComposedStringFunc2(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))), line, details.Value);
+                }
+                else if (meta != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string>(new ComposedStringAdapter(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s - %s"))), line, meta.Value);
+                }
+                logger.Info(id, version, line);
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
             }
         }
 
@@ -343,9 +362,8 @@ namespace Addon.Common
                         writer = new LoggerErrorWriter(logger);
                         break;
                 }
-                // This throw is reached after a writer has been chosen, so the chosen writer is
-                // never invoked and nothing reaches the logger.
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                // Id and Version are read by name, as the generic F# original did.
+                return FSharpFunc<string, int>.InvokeFast<string, Unit>(writer, (string)((dynamic)addon).Id, (int)((dynamic)addon).Version, msg);
             }
         }
 

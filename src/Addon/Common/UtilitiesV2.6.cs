@@ -4,7 +4,7 @@ namespace Addon.Common
     using Microsoft.FSharp.Core;
     using Microsoft.FSharp.Collections;
     using Microsoft.FSharp.Control;
-    using FSharpx.Choice;
+    using static FSharpx.Choice;
     using AddOn.Interfaces.V1;
     using Addon.Interfaces.V2;
 
@@ -348,6 +348,31 @@ namespace Addon.Common
                 this.addon = addon;
                 this.level = level;
                 this.msg = msg;
+            }
+
+            /// <summary>
+            /// Writes msg through the logger function of the level; an unknown level is written as
+            /// an error.
+            /// </summary>
+            public override Unit Invoke(ILoggerAdapterV1 logger)
+            {
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> writer;
+                switch (level.Tag)
+                {
+                    case Utilities.LogLevel.Tags.Warn:
+                        writer = new WarnLogFunction(logger);
+                        break;
+                    case Utilities.LogLevel.Tags.Info:
+                        writer = new InfoLogFunction(logger);
+                        break;
+                    case Utilities.LogLevel.Tags.Debug:
+                        writer = new DebugLogFunction(logger);
+                        break;
+                    default:
+                        writer = new ErrorLogFunction(logger);
+                        break;
+                }
+                return writer.Invoke((string)((dynamic)addon).Id, (int)((dynamic)addon).Version, msg);
             }
         }
 

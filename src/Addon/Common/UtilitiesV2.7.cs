@@ -9,13 +9,30 @@ using LogMessage = System.String;
 using AddOn.Interfaces.V1;
 using FSharp.Data.Runtime.BaseTypes;
 using Addon.Interfaces.V2;
-using FSharpx.Choice;
+using static FSharpx.Choice;
 
 namespace Addon.Common
 {
     public static partial class UtilitiesV2
     {
         internal sealed partial class TranslationResolver<T> : FSharpFunc<Unit, FSharpChoice<Strings, Utilities.ChoiceMessage>> {
+            public T addon;
+            public Strings name;
+            public Strings language;
+            public Strings defaultLanguage;
+            public System.Reflection.Assembly notificationAssembly;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<LogMessage, Unit>>> logFunction;
+            [DebuggerNonUserCodeAttribute]
+            internal TranslationResolver(T addon, Strings name, Strings language, Strings defaultLanguage, System.Reflection.Assembly notificationAssembly, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<LogMessage, Unit>>> logFunction) {
+                this.addon = addon;
+                this.name = name;
+                this.language = language;
+                this.defaultLanguage = defaultLanguage;
+                this.notificationAssembly = notificationAssembly;
+                this.logFunction = logFunction;
+            }
+
             /// <summary>
             /// Looks up the translation for the requested language first. Only a Choice2Of2 whose
             /// message is DoNotTrigger leads to a second lookup in the default language. Any other
@@ -31,7 +48,7 @@ namespace Addon.Common
                     // ChoiceMessage cases pass straight through without a retry.
                     if (x.Item.IsDoNotTrigger) {
                         var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Strings, FSharpFunc<Strings, Strings>>>(new PrintfFormat<FSharpFunc<Strings, FSharpFunc<Strings, Strings>>, Unit, Strings, Strings, Tuple<Strings, Strings>>("warning: %s_%s_missing"));
-                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<LogMessage, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Warn, FSharpFunc<Strings, Strings>.InvokeFast<Strings>(new abs(format), this.language, this.name));
+                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<LogMessage, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Warn, FSharpFunc<Strings, Strings>.InvokeFast<Strings>(new StringPipelineHead(format), this.language, this.name));
                         FSharpFunc<T, Utilities.LogLevel>.InvokeFast<LogMessage, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Strings, Strings>>(new PrintfFormat<FSharpFunc<Strings, Strings>, Unit, Strings, Strings, Strings>("Attempting to retrieve default language: %s")).Invoke(this.defaultLanguage));
                         // The default language is tried once. Its result, success or failure,
                         // replaces the first response.
@@ -151,7 +168,8 @@ namespace Addon.Common
                         logInvoker = new ErrorLogInvoker(logger);
                         break;
                 }
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                // Id and Version are read by name, as the generic F# original did.
+                return logInvoker.Invoke((string)((dynamic)this.addon).Id, (int)((dynamic)this.addon).Version, this.msg);
             }
         }
 
@@ -442,6 +460,31 @@ namespace Addon.Common
                 this.action = action;
                 this.details = details;
                 this.metaData = metaData;
+            }
+
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tuple) {
+                ITelemetryAdapterV1 telemetry = tuple.Item1;
+                ILoggerAdapterV1 logger = tuple.Item2;
+                // Id and Version are read by name, as the generic F# original did.
+                string id = ((dynamic)addon).Id;
+                int version = ((dynamic)addon).Version;
+                FSharpOption<string> meta = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoiner(), metaData);
+                string line = action.ToString();
+                if (details != null && meta != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringPipeline(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"))), line, details.Value, meta.Value);
+                }
+                else if (details != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string>(new StringPipelineHeadD(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))), line, details.Value);
+                }
+                else if (meta != null)
+                {
+                    line = FSharpFunc<string, string>.InvokeFast<string>(new StringPipelineHeadD(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s - %s"))), line, meta.Value);
+                }
+                logger.Info(id, version, line);
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
             }
         }
     }

@@ -252,7 +252,7 @@ namespace Addon.Common
     {
       // PostAndReply with a null timeout waits with no limit, so this call blocks until the
       // mailbox answers.
-      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.ActionTelemetryClosure<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.AdapterPairSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.NewGetAdaptersFactory(), (FSharpOption<int>)null)));
+      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.AddonActionNotifier<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.TelemetryLoggerTupleSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.AdapterRequestMessageFactory(), (FSharpOption<int>)null)));
     }
 
     #endregion
@@ -268,7 +268,7 @@ namespace Addon.Common
     {
       // Blocks with no timeout, just like telemetry, so a mailbox that has stopped would stall the
       // caller here.
-      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogLevelDispatcher<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector2(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory3(), (FSharpOption<int>)null)));
+      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogMessageRequest<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector2(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory3(), (FSharpOption<int>)null)));
     }
 
     #endregion
@@ -373,8 +373,8 @@ namespace Addon.Common
     {
       UtilitiesV1.IDownloadResumeHelper dlHelper = new UtilitiesV1.DefaultDownloadResumeHelper();
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> trackAction = new UtilitiesV2.AddonActionDispatcher<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.ResumeLogWriter<T>();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess = new UtilitiesV2.ResumeDownloadStep2<T>(addon, downloaderResources, trackAction, logAgent);
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.CsvLogWriter<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess = new UtilitiesV2.DownloadActionLogStep<T>(addon, downloaderResources, trackAction, logAgent);
 
       FSharpChoice<Unit, Utilities.ChoiceMessage> either;
 
@@ -395,11 +395,12 @@ namespace Addon.Common
     [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
     public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV2<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources)
     {
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> trackAction = new UtilitiesV2.LogActionHandler<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.DownloadLogWriter<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> trackAction = new UtilitiesV2.AddonActionDispatcher<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.CsvLogWriter<T>();
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess = new UtilitiesV2.DownloadActionLogStep<T>(addon, downloaderResources, trackAction, logAgent);
-      // Each failure step is a separate handler for one kind of failure, and each reports through
-      // trackIfSuccess.
+      // The generic steps the response handlers share: E writes the body to the local file, F
+      // deletes the download folder and fails, M verifies the file's length, P asks the server
+      // for its ETag.
       FSharpTypeFunc failureStepE = new UtilitiesV2.DownloadFailureStepE(downloaderResources, trackIfSuccess);
       FSharpTypeFunc failureStepF = new UtilitiesV2.DownloadFailureStepF(downloaderResources, trackIfSuccess);
       FSharpTypeFunc failureStepM = new UtilitiesV2.DownloadFailureStepM(downloaderResources, trackIfSuccess);
@@ -444,9 +445,9 @@ namespace Addon.Common
     public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV2<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
     {
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> trackAction2 = new UtilitiesV2.ParameterStateLogger<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.ManifestLogWriter<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.AddonLogDispatcher<T>();
 
-      return Utilities.ali<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ManifestDownloadWorkflow<T>(trackAction, addon, downloader, appstate, manifestUrl, trackAction2, logAgent));
+      return Utilities.ali<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, trackAction2, logAgent));
     }
 
     /// <summary>
@@ -471,7 +472,7 @@ namespace Addon.Common
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV2<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
     {
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.TranslationLogWriter<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.LogMessageHandler<T>();
 
       return Utilities.ali<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.TranslationResolver<T>(addon, name, language, defaultLanguage, notificationAssembly, logAgent));
     }
