@@ -439,8 +439,7 @@ public static partial class AddonLogFormatters
         public FSharpOption<FSharpMap<string, string>> metaData;
 
         /// <summary>
-        /// Holds the same captured state as AddonActionDetailLogger. Its Invoke lives in another
-        /// part of the partial class.
+        /// Holds the same captured state as AddonActionDetailLogger.
         /// </summary>
         [DebuggerNonUserCodeAttribute]
         internal AddonActionClosureState(IAddonV2 hiddenAddon, AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData)

@@ -44,8 +44,9 @@ namespace Tests
         [Fact]
         public void ServiceTagInCSVV2TellsWhetherTheTagIsListed()
         {
-            Choices.Ok(UtilitiesV2.ServiceTagInCSVV2(Host.Addon, downloader, host.AppState, server.Root + "tags.csv", "XYZ9876", "csv.etag", "csv.targeted", false));
+            Choices.Ok(UtilitiesV2.ServiceTagInCSVV2(Host.Addon, downloader, host.AppState, server.Root + "tags.csv", "XYZ9876", "csv.etag", "csv.targeted", true));
             Assert.Equal(("\"c1\"", "true"), (host.AppState.Entries["csv.etag"], host.AppState.Entries["csv.targeted"]));
+            Assert.Equal(new[] { "DownloadStart", "DownloadComplete" }, host.Telemetry.Names);
 
             Assert.Equal("not_targeted", Choices.Reason(UtilitiesV2.ServiceTagInCSVV2(Host.Addon, downloader, host.AppState, server.Root + "tags.csv", "NOPE000", "csv.etag2", "csv.targeted2", false)));
             Assert.Equal("false", host.AppState.Entries["csv.targeted2"]);

@@ -470,16 +470,11 @@ namespace Addon.Common
                 int version = ((dynamic)addon).Version;
                 FSharpOption<string> meta = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoiner(), metaData);
                 string line = action.ToString();
-                if (details != null && meta != null)
-                {
+                if (details != null && meta != null) {
                     line = FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringPipeline(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"))), line, details.Value, meta.Value);
-                }
-                else if (details != null)
-                {
+                } else if (details != null) {
                     line = FSharpFunc<string, string>.InvokeFast<string>(new StringPipelineHeadD(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))), line, details.Value);
-                }
-                else if (meta != null)
-                {
+                } else if (meta != null) {
                     line = FSharpFunc<string, string>.InvokeFast<string>(new StringPipelineHeadD(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s - %s"))), line, meta.Value);
                 }
                 logger.Info(id, version, line);
