@@ -42,8 +42,6 @@ namespace Addon.Common
                 public const int Debug = 3;
             }
 
-            private static readonly string[] names = { "Error", "Warn", "Info", "Debug" };
-
             private LogLevel(int tag)
             {
                 Tag = tag;
@@ -55,11 +53,6 @@ namespace Addon.Common
             public static LogLevel Warn { get; } = new LogLevel(Tags.Warn);
             public static LogLevel Info { get; } = new LogLevel(Tags.Info);
             public static LogLevel Debug { get; } = new LogLevel(Tags.Debug);
-
-            public override string ToString()
-            {
-                return names[Tag];
-            }
         }
 
         /// <summary>
@@ -88,9 +81,7 @@ namespace Addon.Common
                 return new Except(item);
             }
 
-            public bool IsAction => this is Action;
             public bool IsDoNotTrigger => this is DoNotTrigger;
-            public bool IsExcept => this is Except;
 
             [Serializable]
             public sealed class Action : ChoiceMessage
@@ -168,8 +159,6 @@ namespace Addon.Common
                 {
                     this.item = item;
                 }
-
-                public ChoiceMessage Item => item;
             }
 
             [Serializable]
@@ -181,8 +170,6 @@ namespace Addon.Common
                 {
                     this.item = item;
                 }
-
-                public T Item => item;
             }
         }
 
