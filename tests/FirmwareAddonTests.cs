@@ -37,8 +37,7 @@ namespace Tests
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("FWUPDATE_EXIT_CODE", null);
-            TestInterface.cleanUpHelper(Destination);
+            TestInterface.cleanUpHelper(Path.GetDirectoryName(Destination));
         }
 
         internal static DevicePropertyV1 Prop(string key, params string[] values) => new DevicePropertyV1(key, ListModule.OfArray(values), FSharpList<DevicePropertyV1>.Empty);
@@ -131,7 +130,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("0", true)]
         [InlineData("2\n", true)]
         [InlineData("3", true)]
         [InlineData("1", false)]

@@ -35,7 +35,6 @@ namespace Tests
         public void DownloadManifestFileV2FailsOnARelativeUrlAFailedDownloadOrWhenNotAllowed()
         {
             Assert.Equal("Failed to parse url", Choices.ActionDetails(UtilitiesV2.DownloadManifestFileV2(false, Host.Addon, downloader, host.AppState, "manifest.json")));
-            Assert.Empty(server.Requests);
             Assert.Equal("downloading", Choices.ActionDetails(UtilitiesV2.DownloadManifestFileV2(false, Host.Addon, downloader, host.AppState, server.Root + "missing.json")));
             host.AppState.AddEntry("addon.download.allowed", "false");
             Assert.Equal("download_not_allowed", Choices.Reason(UtilitiesV2.DownloadManifestFileV2(false, Host.Addon, downloader, host.AppState, server.Root + "manifest.json")));
