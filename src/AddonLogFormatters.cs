@@ -90,9 +90,8 @@ public static partial class AddonLogFormatters
             if (restartEntry == null)
             {
                 // With no stored restart entry, the last boot time is estimated as now minus the
-                // milliseconds since start-up. Environment.TickCount wraps after about 24.9 days
-                // and then turns negative, which moves this estimate into the future.
-                restartDate = DateTime.UtcNow.AddMilliseconds((double)(-Environment.TickCount));
+                // milliseconds since start-up.
+                restartDate = DateTime.UtcNow.AddMilliseconds((double)(-Environment.TickCount64));
             }
             else
             {

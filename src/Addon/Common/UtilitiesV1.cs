@@ -78,7 +78,7 @@ namespace Addon.Common
         {
             try
             {
-                using HttpClient client = OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(new UtilitiesV2.ClientHandlerFactory(), OptionModule.Map(new UtilitiesV2.ProxyHandlerFactory(), CreateWebProxyV1(appstate))));
+                using HttpClient client = OptionModule.DefaultWith(new UtilitiesV2.DefaultClientFactory(), OptionModule.Map(new UtilitiesV2.ClientHandlerFactory(), OptionModule.Map(new UtilitiesV2.ProxyHandlerFactory(), CreateWebProxyV1(appstate))));
                 using HttpResponseMessage response = client.Send(new HttpRequestMessage(HttpMethod.Head, url));
                 if (response.Headers.ETag == null)
                 {

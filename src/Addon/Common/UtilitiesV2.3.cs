@@ -173,8 +173,9 @@ namespace Addon.Common
             // logged as a separate request.
             Guid requestGuid = Guid.NewGuid();
             // When CreateWebProxyV1 returns a proxy, it is wrapped in a handler and then in a
-            // client. When it returns none, a plain HttpClient with default settings is used.
-            return Utilities.alj(Utilities.either, OptionModule.DefaultValue<HttpClient>((new HttpClient()), OptionModule.Map<HttpClientHandler, HttpClient>((new ClientHandlerFactory()), OptionModule.Map<WebProxy, HttpClientHandler>((new ProxyHandlerFactory()), UtilitiesV1.CreateWebProxyV1(appstate)))), new DownloadRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
+            // client. When it returns none, a plain HttpClient with default settings is used. The
+            // chosen client, with its handler, is disposed once the request is done.
+            return Utilities.alj(Utilities.either, OptionModule.DefaultWith<HttpClient>((new DefaultClientFactory()), OptionModule.Map<HttpClientHandler, HttpClient>((new ClientHandlerFactory()), OptionModule.Map<WebProxy, HttpClientHandler>((new ProxyHandlerFactory()), UtilitiesV1.CreateWebProxyV1(appstate)))), new DownloadRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
         }
     }
     /// <summary>

@@ -114,6 +114,16 @@ namespace Addon.Common
             }
         }
 
+        /// <summary>The plain client, built only when no proxy is set.</summary>
+        [Serializable]
+        internal sealed class DefaultClientFactory : FSharpFunc<Unit, HttpClient>
+        {
+            public override HttpClient Invoke(Unit unitValue)
+            {
+                return new HttpClient();
+            }
+        }
+
         /// <summary>
         /// Logs one download action with the url at the given level, then reports it through
         /// trackAction.
