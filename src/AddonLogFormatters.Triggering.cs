@@ -22,7 +22,7 @@ public static partial class AddonLogFormatters
 
             IEnumerable<string> hardwareIdValues = propertyValues;
 
-            var productMatch = TestInterface.akh(t1ProductValues);
+            var productMatch = TestInterface.tryFindHorizon15(t1ProductValues);
 
             // The first test needs only the product values. The second path also needs a
             // hardware-id match, so "horizon_15" takes precedence when both could apply.
@@ -34,11 +34,11 @@ public static partial class AddonLogFormatters
                 return FSharpChoice<string, ChoiceMessage>.NewChoice1Of2("horizon_15");
             }
 
-            var t1Match = TestInterface.aki(t1ProductValues);
+            var t1Match = TestInterface.tryFindHorizon17(t1ProductValues);
 
             if (t1Match != null)
             {
-                var hardwareIdMatch = TestInterface.akj(hardwareIdValues);
+                var hardwareIdMatch = TestInterface.tryFindKeyboardHardwareId(hardwareIdValues);
 
                 if (hardwareIdMatch != null)
                 {
@@ -49,7 +49,7 @@ public static partial class AddonLogFormatters
 
             // This is reached when the second product test matched but no hardware id did, and it
             // reports "prop_missing". Any other miss ends as "not_applicable".
-            var t1MatchAgain = TestInterface.aki(t1ProductValues);
+            var t1MatchAgain = TestInterface.tryFindHorizon17(t1ProductValues);
 
             if (t1MatchAgain != null)
             {

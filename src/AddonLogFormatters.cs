@@ -51,7 +51,7 @@ public static partial class AddonLogFormatters
         {
             // Details are built from the output log only when that log was read; with no output
             // log they stay absent.
-            details = Microsoft.FSharp.Core.OptionModule.Map<string, Microsoft.FSharp.Collections.FSharpMap<string, string>>(new jz(), outputLog);
+            details = Microsoft.FSharp.Core.OptionModule.Map<string, Microsoft.FSharp.Collections.FSharpMap<string, string>>(new OutputLogDetails(), outputLog);
             action = AddonActionStrings.TaskComplete;
             Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AddonActionClosureState(hiddenAddon, action, returnCode, details), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AdapterPairFromParams(), ParameterStateV2.PostAndReply<Microsoft.FSharp.Core.FSharpOption<LoadParametersV2>>(new GetAdaptersMsgFactory(), null)));
             // The completion flag is written only on the success path; checkTriggering reads it
@@ -176,7 +176,7 @@ public static partial class AddonLogFormatters
         /// </remarks> 
         public override Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, ChoiceMessage> handleAction(LoadParametersV2 loadParameters, IAddonV2 hiddenAddon)
         {
-            Microsoft.FSharp.Core.FSharpFunc<System.Threading.Mutex, Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, ChoiceMessage>> bindFunc = new jl(loadParameters, hiddenAddon);
+            Microsoft.FSharp.Core.FSharpFunc<System.Threading.Mutex, Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, ChoiceMessage>> bindFunc = new FirmwareUpdateAction(loadParameters, hiddenAddon);
             Microsoft.FSharp.Core.FSharpChoice<System.Threading.Mutex, ChoiceMessage> mutexChoice;
             try
             {
@@ -194,7 +194,7 @@ public static partial class AddonLogFormatters
                 loadParameters.loggerAdapter.Error(hiddenAddon.Id, hiddenAddon.Version, Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<Microsoft.FSharp.Core.FSharpFunc<Exception, string>>(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<Exception, string>, Microsoft.FSharp.Core.Unit, string, string, Exception>("Mutex error: %A")).Invoke(exception));
                 mutexChoice = Microsoft.FSharp.Core.FSharpChoice<System.Threading.Mutex, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Collections.FSharpMap<string, string>>>(AddonActionStrings.Verification, Microsoft.FSharp.Core.FSharpOption<string>.Some("mutex_error"), null)));
             }
-            // The update action in jl runs only when a mutex object was obtained.
+            // The update action in FirmwareUpdateAction runs only when a mutex object was obtained.
             return FSharpx.Choice.bind<System.Threading.Mutex, Microsoft.FSharp.Core.Unit, ChoiceMessage>(bindFunc, mutexChoice);
         }
     }

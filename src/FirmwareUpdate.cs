@@ -16,12 +16,12 @@ public static partial class AddonLogFormatters
     /// result through HandleProcessExit and releases the mutex.
     /// </summary>
     [Serializable]
-    internal sealed class jl : FSharpFunc<Mutex, FSharpChoice<Unit, ChoiceMessage>>
+    internal sealed class FirmwareUpdateAction : FSharpFunc<Mutex, FSharpChoice<Unit, ChoiceMessage>>
     {
         public LoadParametersV2 loadParameters;
         public IAddonV2 hiddenAddon;
 
-        internal jl(LoadParametersV2 loadParameters, IAddonV2 hiddenAddon)
+        internal FirmwareUpdateAction(LoadParametersV2 loadParameters, IAddonV2 hiddenAddon)
         {
             this.loadParameters = loadParameters;
             this.hiddenAddon = hiddenAddon;
@@ -71,7 +71,7 @@ public static partial class AddonLogFormatters
 
     /// <summary>The details of TaskComplete: the updater's output log.</summary>
     [Serializable]
-    internal sealed class jz : FSharpFunc<string, FSharpMap<string, string>>
+    internal sealed class OutputLogDetails : FSharpFunc<string, FSharpMap<string, string>>
     {
         public override FSharpMap<string, string> Invoke(string outputLog)
         {

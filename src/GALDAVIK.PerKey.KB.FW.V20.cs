@@ -115,8 +115,8 @@ public static partial class AddonLogFormatters
         {
             // Applies the first printf argument, then wraps the partially applied result. The
             // string is only produced once the second argument reaches the wrapped function.
-            FSharpFunc<string, string> arg01 = this.outerFunc.Invoke(value);
-            return new BoundStringFunc(arg01);
+            FSharpFunc<string, string> next = this.outerFunc.Invoke(value);
+            return new BoundStringFunc(next);
         }
     }
 
@@ -177,8 +177,8 @@ public static partial class AddonLogFormatters
         {
             // Same two-step application as StringFuncBinder. InvokeFast feeds the first argument
             // here and the second to the returned wrapper.
-            FSharpFunc<string, string> arg01 = this.outerFunc.Invoke(value);
-            return new BoundStringFuncAlt(arg01);
+            FSharpFunc<string, string> next = this.outerFunc.Invoke(value);
+            return new BoundStringFuncAlt(next);
         }
     }
 
@@ -300,8 +300,8 @@ public static partial class AddonLogFormatters
         public override FSharpFunc<string, string> Invoke(string value)
         {
             // Binds the first printf argument. The returned wrapper takes the second one.
-            FSharpFunc<string, string> arg01 = this.outerFunc.Invoke(value);
-            return new BoundStringFuncSecond(arg01);
+            FSharpFunc<string, string> next = this.outerFunc.Invoke(value);
+            return new BoundStringFuncSecond(next);
         }
     }
 
@@ -363,8 +363,8 @@ public static partial class AddonLogFormatters
         {
             // Second step of the three-argument chain. It binds the middle argument and leaves the
             // last for TailBoundStringFunc.
-            FSharpFunc<string, string> arg01 = this.innerFunc.Invoke(value);
-            return new TailBoundStringFunc(arg01);
+            FSharpFunc<string, string> next = this.innerFunc.Invoke(value);
+            return new TailBoundStringFunc(next);
         }
     }
 
@@ -384,8 +384,8 @@ public static partial class AddonLogFormatters
         {
             // First step of the three-argument chain. Each step returns a wrapper expecting the
             // next argument, until the third one yields the string.
-            FSharpFunc<string, FSharpFunc<string, string>> arg01 = this.outerFunc.Invoke(value);
-            return new StringFuncBinderThird(arg01);
+            FSharpFunc<string, FSharpFunc<string, string>> next = this.outerFunc.Invoke(value);
+            return new StringFuncBinderThird(next);
         }
     }
 
@@ -422,8 +422,8 @@ public static partial class AddonLogFormatters
         public override FSharpFunc<string, string> Invoke(string value)
         {
             // Binds the first of two printf arguments. BoundStringFuncThird completes the call.
-            FSharpFunc<string, string> arg01 = this.outerFunc.Invoke(value);
-            return new BoundStringFuncThird(arg01);
+            FSharpFunc<string, string> next = this.outerFunc.Invoke(value);
+            return new BoundStringFuncThird(next);
         }
     }
 

@@ -85,17 +85,17 @@ public static class TestInterface
         }
     }
 
-    public static FSharpOption<string> akh(IEnumerable<string> t1ProductValues)
+    public static FSharpOption<string> tryFindHorizon15(IEnumerable<string> t1ProductValues)
     {
         return Microsoft.FSharp.Collections.SeqModule.TryFind(FSharpFunc<string, bool>.FromConverter(value => value == "horizon_15"), t1ProductValues);
     }
 
-    public static FSharpOption<string> aki(IEnumerable<string> t1ProductValues)
+    public static FSharpOption<string> tryFindHorizon17(IEnumerable<string> t1ProductValues)
     {
         return Microsoft.FSharp.Collections.SeqModule.TryFind(FSharpFunc<string, bool>.FromConverter(value => value == "horizon_17"), t1ProductValues);
     }
 
-    public static FSharpOption<string> akj(IEnumerable<string> hardwareIdValues)
+    public static FSharpOption<string> tryFindKeyboardHardwareId(IEnumerable<string> hardwareIdValues)
     {
         return Microsoft.FSharp.Collections.SeqModule.TryFind(FSharpFunc<string, bool>.FromConverter(value => value.StartsWith(KeyboardHardwareId, StringComparison.Ordinal)), hardwareIdValues);
     }

@@ -34,7 +34,7 @@ namespace Tests
 
         private void CutLocalFile(long length)
         {
-            using FileStream file = new FileStream(resources.alu, FileMode.Open);
+            using FileStream file = new FileStream(resources.localFile, FileMode.Open);
             file.SetLength(length);
         }
 
@@ -42,7 +42,7 @@ namespace Tests
         public void DownloadWithResumeV2WritesTheWholeFileAndKeepsItsETagAndLength()
         {
             Choices.Ok(Download());
-            Assert.Equal(body, File.ReadAllBytes(resources.alu));
+            Assert.Equal(body, File.ReadAllBytes(resources.localFile));
             Assert.Equal(("\"v1\"", "300000"), (host.AppState.Entries["dl.etag"], host.AppState.Entries["dl.length"]));
             Assert.Equal(new[] { "DownloadStart", "DownloadComplete" }, host.Telemetry.Names);
             Assert.Equal("get_full", host.Telemetry.Actions[0].Item2.Value);
@@ -55,7 +55,7 @@ namespace Tests
             CutLocalFile(150_000);
             Choices.Ok(Download());
 
-            Assert.Equal(body, File.ReadAllBytes(resources.alu));
+            Assert.Equal(body, File.ReadAllBytes(resources.localFile));
             Assert.Contains("GET /fw.bin bytes=150000-", server.Requests);
             Assert.Equal("get_partial", host.Telemetry.Actions[2].Item2.Value);
             Assert.Equal("150000", host.Telemetry.Actions[2].Item3.Value["range_start"]);
@@ -74,7 +74,7 @@ namespace Tests
             server.Files["/fw.bin"] = (changed, "\"v2\"");
             Choices.Ok(Download());
 
-            Assert.Equal(changed, File.ReadAllBytes(resources.alu));
+            Assert.Equal(changed, File.ReadAllBytes(resources.localFile));
             Assert.Equal(2, server.Count("GET /fw.bin"));
             Assert.DoesNotContain(server.Requests, r => r.Contains("bytes="));
             Assert.Equal("\"v2\"", host.AppState.Entries["dl.etag"]);
@@ -83,15 +83,15 @@ namespace Tests
         [Fact]
         public void FailedRequestsEndInChoice2Of2()
         {
-            Utilities.ResumeDownloaderResources missing = resources with { als = new Uri(server.Root + "missing.bin") };
+            Utilities.ResumeDownloaderResources missing = resources with { url = new Uri(server.Root + "missing.bin") };
             Assert.Equal("notfound", Choices.ActionDetails(UtilitiesV2.DownloadWithResumeV2(Host.Addon, host.AppState, missing)));
 
             Directory.CreateDirectory(folder);
-            File.WriteAllBytes(resources.alu, new byte[400_000]);
+            File.WriteAllBytes(resources.localFile, new byte[400_000]);
             host.AppState.AddEntry("dl.etag", "\"v1\"");
             host.AppState.AddEntry("dl.length", "300000");
             Assert.Equal("requestedrangenotsatisfiable", Choices.ActionDetails(Download()));
-            Assert.False(File.Exists(resources.alu));
+            Assert.False(File.Exists(resources.localFile));
 
             int requests = server.Requests.Count;
             host.AppState.AddEntry("addon.download.allowed", "false");
@@ -110,7 +110,7 @@ namespace Tests
             byte[] changed = body.Reverse().ToArray();
             server.Files["/fw.bin"] = (changed, "\"v2\"");
             Choices.Ok(UtilitiesV2.ConditionalDownloadWithResumeV2(Host.Addon, host.AppState, resources));
-            Assert.Equal(changed, File.ReadAllBytes(resources.alu));
+            Assert.Equal(changed, File.ReadAllBytes(resources.localFile));
         }
     }
 }

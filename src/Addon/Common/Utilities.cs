@@ -178,23 +178,23 @@ namespace Addon.Common
         public sealed record ProxySettings(string address, FSharpOption<string> username, FSharpOption<string> password);
 
         /// <summary>
-        /// What a resumable download works on: the url (als), the local file (alu), and the
-        /// app-state keys of the cached ETag (alv) and of the cached total length (alw).
+        /// What a resumable download works on: the url, the local file, and the
+        /// app-state keys of the cached ETag and of the cached total length.
         /// </summary>
         [Serializable]
-        public sealed record ResumeDownloaderResources(Uri als, string alu, string alv, string alw);
+        public sealed record ResumeDownloaderResources(Uri url, string localFile, string etagKey, string contentLengthKey);
 
         [CompilationMapping(SourceConstructFlags.Value)]
         public static Choice.EitherBuilder either { get; } = new Choice.EitherBuilder();
 
         /// <summary>Runs a workflow body in the builder: <c>builder { body }</c>.</summary>
-        public static FSharpChoice<T, E> ali<T, E>(Choice.EitherBuilder builder, FSharpFunc<Unit, FSharpChoice<T, E>> body)
+        public static FSharpChoice<T, E> RunWorkflow<T, E>(Choice.EitherBuilder builder, FSharpFunc<Unit, FSharpChoice<T, E>> body)
         {
             return builder.Run(builder.Delay(body));
         }
 
         /// <summary><c>use resource = ...</c> inside the builder: runs the body, then disposes.</summary>
-        public static TResult alj<TResource, TResult>(Choice.EitherBuilder builder, TResource resource, FSharpFunc<TResource, TResult> body) where TResource : IDisposable
+        public static TResult UsingResource<TResource, TResult>(Choice.EitherBuilder builder, TResource resource, FSharpFunc<TResource, TResult> body) where TResource : IDisposable
         {
             return builder.Using(resource, body);
         }

@@ -146,7 +146,7 @@ namespace Addon.Common
 
             public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, Utilities.LogLevel level)
             {
-                string message = FSharpFunc<string, string>.InvokeFast<string>(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s")), action.ToString(), downloaderResources.als.ToString());
+                string message = FSharpFunc<string, string>.InvokeFast<string>(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s")), action.ToString(), downloaderResources.url.ToString());
                 FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logAgent, addon, level, message);
                 return FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(trackAction, action, details, metaData, addon);
             }
@@ -232,8 +232,8 @@ namespace Addon.Common
 
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, FileMode mode)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(downloaderResources.alu)));
-                using (FileStream file = new FileStream(downloaderResources.alu, mode, FileAccess.Write))
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(downloaderResources.localFile)));
+                using (FileStream file = new FileStream(downloaderResources.localFile, mode, FileAccess.Write))
                 {
                     response.Content.ReadAsStream().CopyTo(file);
                 }
@@ -275,10 +275,10 @@ namespace Addon.Common
 
             public override FSharpChoice<T, Utilities.ChoiceOverload<Unit>> Invoke(Utilities.ChoiceMessage failure)
             {
-                File.Delete(downloaderResources.alu);
+                File.Delete(downloaderResources.localFile);
                 try
                 {
-                    Directory.Delete(Path.GetDirectoryName(Path.GetFullPath(downloaderResources.alu)));
+                    Directory.Delete(Path.GetDirectoryName(Path.GetFullPath(downloaderResources.localFile)));
                 }
                 catch (IOException)
                 {
@@ -324,11 +324,11 @@ namespace Addon.Common
 
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(long expectedLength, FSharpOption<FSharpMap<string, string>> metaData)
             {
-                if (new FileInfo(downloaderResources.alu).Length != expectedLength)
+                if (new FileInfo(downloaderResources.localFile).Length != expectedLength)
                 {
                     return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("length_mismatch"), metaData))));
                 }
-                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(trackIfSuccess, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(downloaderResources.alu), metaData, Utilities.LogLevel.Info);
+                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(trackIfSuccess, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(downloaderResources.localFile), metaData, Utilities.LogLevel.Info);
                 return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
             }
         }
@@ -370,7 +370,7 @@ namespace Addon.Common
 
             public override FSharpChoice<FSharpOption<string>, Utilities.ChoiceOverload<T>> Invoke(Unit unitVar)
             {
-                FSharpChoice<string, Utilities.ChoiceMessage> etag = UtilitiesV1.ETagRequestV1(downloaderResources.als.ToString(), appstate);
+                FSharpChoice<string, Utilities.ChoiceMessage> etag = UtilitiesV1.ETagRequestV1(downloaderResources.url.ToString(), appstate);
                 if (etag is FSharpChoice<string, Utilities.ChoiceMessage>.Choice1Of2 found)
                 {
                     return FSharpChoice<FSharpOption<string>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(FSharpOption<string>.Some(found.Item));
@@ -436,14 +436,14 @@ namespace Addon.Common
                 long? contentLength = response.Content.Headers.ContentLength;
                 if (response.Headers.ETag != null)
                 {
-                    appstate.AddEntry(downloaderResources.alv, response.Headers.ETag.Tag);
+                    appstate.AddEntry(downloaderResources.etagKey, response.Headers.ETag.Tag);
                 }
                 if (contentLength.HasValue)
                 {
-                    appstate.AddEntry(downloaderResources.alw, contentLength.Value.ToString());
+                    appstate.AddEntry(downloaderResources.contentLengthKey, contentLength.Value.ToString());
                 }
                 // Without a Content-Length the written file is taken as whole.
-                return WriteAndVerify(writeHelper, tryDeleteBaseDir, verifyFile, response, FileMode.Create, FSharpFunc<Unit, long>.FromConverter(_ => contentLength ?? new FileInfo(downloaderResources.alu).Length), defaultMetaData);
+                return WriteAndVerify(writeHelper, tryDeleteBaseDir, verifyFile, response, FileMode.Create, FSharpFunc<Unit, long>.FromConverter(_ => contentLength ?? new FileInfo(downloaderResources.localFile).Length), defaultMetaData);
             }
         }
 
@@ -487,7 +487,7 @@ namespace Addon.Common
                 {
                     return ((FSharpFunc<Utilities.ChoiceMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)tryDeleteBaseDir.Specialize<Unit>()).Invoke(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("etag_mismatch"), defaultMetaData)));
                 }
-                return WriteAndVerify(writeHelper, tryDeleteBaseDir, verifyFile, response, FileMode.Append, FSharpFunc<Unit, long>.FromConverter(_ => cachedContentLength != null ? LanguagePrimitives.ParseInt64(cachedContentLength.Value) : response.Content.Headers.ContentRange?.Length ?? new FileInfo(downloaderResources.alu).Length), defaultMetaData);
+                return WriteAndVerify(writeHelper, tryDeleteBaseDir, verifyFile, response, FileMode.Append, FSharpFunc<Unit, long>.FromConverter(_ => cachedContentLength != null ? LanguagePrimitives.ParseInt64(cachedContentLength.Value) : response.Content.Headers.ContentRange?.Length ?? new FileInfo(downloaderResources.localFile).Length), defaultMetaData);
             }
         }
 
@@ -555,7 +555,7 @@ namespace Addon.Common
                     return FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.NewPARTIAL(cachedEtag, fileSize));
                 }
                 FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("etag_changed"), null, Utilities.LogLevel.Info);
-                File.Delete(downloaderResources.alu);
+                File.Delete(downloaderResources.localFile);
                 return FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL);
             }
         }
@@ -591,20 +591,20 @@ namespace Addon.Common
                 {
                     return allowed;
                 }
-                FSharpOption<string> cachedEtag = appstate.RequestEntry(downloaderResources.alv);
-                FSharpOption<string> cachedLength = appstate.RequestEntry(downloaderResources.alw);
-                FSharpChoice<string, Utilities.ChoiceMessage> serverEtag = UtilitiesV1.ETagRequestV1(downloaderResources.als.ToString(), appstate);
+                FSharpOption<string> cachedEtag = appstate.RequestEntry(downloaderResources.etagKey);
+                FSharpOption<string> cachedLength = appstate.RequestEntry(downloaderResources.contentLengthKey);
+                FSharpChoice<string, Utilities.ChoiceMessage> serverEtag = UtilitiesV1.ETagRequestV1(downloaderResources.url.ToString(), appstate);
                 bool sameEtag = serverEtag is FSharpChoice<string, Utilities.ChoiceMessage>.Choice1Of2 etag && cachedEtag != null && etag.Item == cachedEtag.Value;
-                bool onDisk = File.Exists(downloaderResources.alu);
-                if (sameEtag && onDisk && cachedLength != null && new FileInfo(downloaderResources.alu).Length == LanguagePrimitives.ParseInt64(cachedLength.Value))
+                bool onDisk = File.Exists(downloaderResources.localFile);
+                if (sameEtag && onDisk && cachedLength != null && new FileInfo(downloaderResources.localFile).Length == LanguagePrimitives.ParseInt64(cachedLength.Value))
                 {
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(trackIfSuccess, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
                     return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
                 }
                 if (serverEtag.IsChoice1Of2 && !sameEtag && onDisk)
                 {
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logAgent, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("ETag changed, deleting %s")).Invoke(downloaderResources.alu));
-                    File.Delete(downloaderResources.alu);
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logAgent, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("ETag changed, deleting %s")).Invoke(downloaderResources.localFile));
+                    File.Delete(downloaderResources.localFile);
                 }
                 return dlHelper.Download(addon, appstate, downloaderResources);
             }

@@ -251,10 +251,10 @@ namespace Addon.Common
                 FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction =
                     new AddonLogDispatcher<T>();
 
-                // The whole chain is built inside a closure taking Unit and handed to ali with the
+                // The whole chain is built inside a closure taking Unit and handed to RunWorkflow with the
                 // either builder. Nothing, including the download-allowed check, runs until that
                 // closure is invoked.
-                return Utilities.ali<byte[], Utilities.ChoiceMessage>(
+                return Utilities.RunWorkflow<byte[], Utilities.ChoiceMessage>(
                     Utilities.either,
                     new CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
             }
@@ -273,9 +273,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string name, int id, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Error(name, id, message);
+                logger.Error(addonId, addonVersion, message);
                 return null;
             }
         }
@@ -292,9 +292,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string name, int id, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Warn(name, id, message);
+                logger.Warn(addonId, addonVersion, message);
                 return null;
             }
         }
@@ -311,9 +311,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string name, int id, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Info(name, id, message);
+                logger.Info(addonId, addonVersion, message);
                 return null;
             }
         }
@@ -330,9 +330,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string name, int id, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Debug(name, id, message);
+                logger.Debug(addonId, addonVersion, message);
                 return null;
             }
         }

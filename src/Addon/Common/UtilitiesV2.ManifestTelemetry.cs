@@ -271,9 +271,9 @@ namespace Addon.Common
             /// Arguments are passed to Error in the same order the writer receives them: name,
             /// code, message. The Warn, Info and Debug writers below keep this same order.
             /// </summary>
-            public override Unit Invoke(string name, int code, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Error(name, code, message);
+                logger.Error(addonId, addonVersion, message);
                 return null;
             }
         }
@@ -287,9 +287,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string name, int code, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Warn(name, code, message);
+                logger.Warn(addonId, addonVersion, message);
                 return null;
             }
         }
@@ -303,9 +303,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string name, int code, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Info(name, code, message);
+                logger.Info(addonId, addonVersion, message);
                 return null;
             }
         }
@@ -319,9 +319,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string name, int code, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Debug(name, code, message);
+                logger.Debug(addonId, addonVersion, message);
                 return null;
             }
         }

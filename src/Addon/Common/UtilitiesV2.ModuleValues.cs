@@ -481,8 +481,8 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Error-level sink whose arguments are passed straight to the logger as source, line and
-        /// message.
+        /// Error-level sink whose arguments are passed straight to the logger as add-on id,
+        /// version and message.
         /// </summary>
         [Serializable]
         internal sealed class ErrorLogInvoker2 : OptimizedClosures.FSharpFunc<string, int, string, Unit>
@@ -494,16 +494,16 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int line, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Error(source, line, message);
+                logger.Error(addonId, addonVersion, message);
                 return null;
             }
         }
 
         /// <summary>
-        /// Warn-level sink whose arguments are passed straight to the logger as source, line and
-        /// message.
+        /// Warn-level sink whose arguments are passed straight to the logger as add-on id,
+        /// version and message.
         /// </summary>
         [Serializable]
         internal sealed class WarnLogInvoker2 : OptimizedClosures.FSharpFunc<string, int, string, Unit>
@@ -515,16 +515,16 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int line, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Warn(source, line, message);
+                logger.Warn(addonId, addonVersion, message);
                 return null;
             }
         }
 
         /// <summary>
-        /// Info-level sink whose arguments are passed straight to the logger as source, line and
-        /// message.
+        /// Info-level sink whose arguments are passed straight to the logger as add-on id,
+        /// version and message.
         /// </summary>
         [Serializable]
         internal sealed class InfoLogInvoker2 : OptimizedClosures.FSharpFunc<string, int, string, Unit>
@@ -536,16 +536,16 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int line, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Info(source, line, message);
+                logger.Info(addonId, addonVersion, message);
                 return null;
             }
         }
 
         /// <summary>
-        /// Debug-level sink whose arguments are passed straight to the logger as source, line and
-        /// message.
+        /// Debug-level sink whose arguments are passed straight to the logger as add-on id,
+        /// version and message.
         /// </summary>
         [Serializable]
         internal sealed class DebugLogInvoker2 : OptimizedClosures.FSharpFunc<string, int, string, Unit>
@@ -557,9 +557,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int line, string message)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Debug(source, line, message);
+                logger.Debug(addonId, addonVersion, message);
                 return null;
             }
         }

@@ -20,7 +20,7 @@ namespace Addon.Common
             /// does the transfer. The cached length and file size from the first stage are
             /// forwarded unchanged.
             /// </summary>
-            public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit _arg1)
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
             {
                 Choice.EitherBuilder either = Utilities.either;
                 FSharpChoice<Unit, Utilities.ChoiceMessage> allowed = UtilitiesV1.DownloadAllowedV1(appstate);
@@ -89,15 +89,15 @@ namespace Addon.Common
             {
                 // Logs at Info through the supplied log function before any state or disk access,
                 // so each attempt leaves a trace even when it ends early.
-                FSharpFunc<T, Utilities.LogLevel>.InvokeFast(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)downloaderResources.als).ToString()));
+                FSharpFunc<T, Utilities.LogLevel>.InvokeFast(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)downloaderResources.url).ToString()));
                 // The stored entry is read before the file is sized. Both values are passed on to
                 // the next step, so later steps use this same snapshot and do not read the entry
                 // again.
-                FSharpOption<string> cachedLength = appstate.RequestEntry(downloaderResources.alw);
+                FSharpOption<string> cachedLength = appstate.RequestEntry(downloaderResources.contentLengthKey);
                 FSharpOption<long> fileSizeOption;
-                if (File.Exists(downloaderResources.alu))
+                if (File.Exists(downloaderResources.localFile))
                 {
-                    long length = new FileInfo(downloaderResources.alu).Length;
+                    long length = new FileInfo(downloaderResources.localFile).Length;
                     // A zero-length file counts the same as no file, so an empty leftover never
                     // matches a stored size of 0 and never blocks a fresh download.
                     fileSizeOption = (length == 0) ? null : FSharpOption<long>.Some(length);
@@ -144,9 +144,9 @@ namespace Addon.Common
                 this.innerFunc = innerFunc;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string value)
             {
-                return innerFunc.Invoke(arg20);
+                return innerFunc.Invoke(value);
             }
         }
 
@@ -162,9 +162,9 @@ namespace Addon.Common
                 this.curriedFunc = curriedFunc;
             }
 
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string value)
             {
-                FSharpFunc<string, string> applied = curriedFunc.Invoke(arg10);
+                FSharpFunc<string, string> applied = curriedFunc.Invoke(value);
                 // Wraps the partially applied formatter so the second argument goes through a
                 // separate closure. The result is the same as calling the inner function directly.
                 return new StringFuncForwarder(applied);
@@ -218,9 +218,9 @@ namespace Addon.Common
                 this.innerFunc = innerFunc;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string value)
             {
-                return innerFunc.Invoke(arg20);
+                return innerFunc.Invoke(value);
             }
         }
 
@@ -236,9 +236,9 @@ namespace Addon.Common
                 this.curriedFunc = curriedFunc;
             }
 
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string value)
             {
-                FSharpFunc<string, string> applied = curriedFunc.Invoke(arg10);
+                FSharpFunc<string, string> applied = curriedFunc.Invoke(value);
                 return new StringFuncForwarderTwo(applied);
             }
         }
@@ -255,9 +255,9 @@ namespace Addon.Common
                 this.innerFunc = innerFunc;
             }
 
-            public override string Invoke(string arg30)
+            public override string Invoke(string value)
             {
-                return innerFunc.Invoke(arg30);
+                return innerFunc.Invoke(value);
             }
         }
 
@@ -273,9 +273,9 @@ namespace Addon.Common
                 this.curriedFunc = curriedFunc;
             }
 
-            public override FSharpFunc<string, string> Invoke(string arg20)
+            public override FSharpFunc<string, string> Invoke(string value)
             {
-                FSharpFunc<string, string> applied = curriedFunc.Invoke(arg20);
+                FSharpFunc<string, string> applied = curriedFunc.Invoke(value);
                 return new StringFuncForwarderThree(applied);
             }
         }
@@ -292,9 +292,9 @@ namespace Addon.Common
                 this.curriedFunc = curriedFunc;
             }
 
-            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10)
+            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string value)
             {
-                FSharpFunc<string, FSharpFunc<string, string>> applied = curriedFunc.Invoke(arg10);
+                FSharpFunc<string, FSharpFunc<string, string>> applied = curriedFunc.Invoke(value);
                 // Three-argument formatters are peeled one argument at a time. After the first
                 // argument, the remainder is handed to the two-argument partial.
                 return new CurriedStringPartialThree(applied);
@@ -313,9 +313,9 @@ namespace Addon.Common
                 this.innerFunc = innerFunc;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string value)
             {
-                return innerFunc.Invoke(arg20);
+                return innerFunc.Invoke(value);
             }
         }
 
@@ -331,9 +331,9 @@ namespace Addon.Common
                 this.curriedFunc = curriedFunc;
             }
 
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string value)
             {
-                FSharpFunc<string, string> applied = curriedFunc.Invoke(arg10);
+                FSharpFunc<string, string> applied = curriedFunc.Invoke(value);
                 return new StringFuncForwarderFour(applied);
             }
         }
@@ -452,12 +452,12 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Forwards error, code and text to the logger's Error in the same order. Unit is
-            /// represented by null.
+            /// Forwards add-on id, version and message to the logger's Error in the same order. Unit
+            /// is represented by null.
             /// </summary>
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Error(arg00, arg10, arg20);
+                logger.Error(addonId, addonVersion, message);
                 return null;
             }
         }
@@ -477,9 +477,9 @@ namespace Addon.Common
             /// <summary>
             /// Same forwarding as the error adapter, sent to Warn instead.
             /// </summary>
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string addonId, int addonVersion, string message)
             {
-                logger.Warn(arg00, arg10, arg20);
+                logger.Warn(addonId, addonVersion, message);
                 return null;
             }
         }

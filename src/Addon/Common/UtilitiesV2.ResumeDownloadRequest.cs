@@ -57,7 +57,7 @@ namespace Addon.Common
             // range handler. Any other status, including redirects and server errors, becomes an
             // early failure tagged DownloadComplete with the lowercased status name as the detail,
             // so it is reported rather than thrown.
-            return Utilities.either.ReturnFrom(((response.StatusCode) == (HttpStatusCode.OK)) ? (Utilities.ali(Utilities.either, new FullResponseHandler(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response))) : (((response.StatusCode) == (HttpStatusCode.PartialContent)) ? (Utilities.ali(Utilities.either, new PartialResponseHandler(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response))) : (((response.StatusCode) == (HttpStatusCode.RequestedRangeNotSatisfiable)) ? (Utilities.ali(Utilities.either, new RangeNotSatisfiableHandler(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response))) : (FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice2Of2(ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some((response.StatusCode).ToString().ToLowerInvariant()), defaultMetaData))))))));
+            return Utilities.either.ReturnFrom(((response.StatusCode) == (HttpStatusCode.OK)) ? (Utilities.RunWorkflow(Utilities.either, new FullResponseHandler(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response))) : (((response.StatusCode) == (HttpStatusCode.PartialContent)) ? (Utilities.RunWorkflow(Utilities.either, new PartialResponseHandler(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response))) : (((response.StatusCode) == (HttpStatusCode.RequestedRangeNotSatisfiable)) ? (Utilities.RunWorkflow(Utilities.either, new RangeNotSatisfiableHandler(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response))) : (FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice2Of2(ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some((response.StatusCode).ToString().ToLowerInvariant()), defaultMetaData))))))));
         }
     }
     /// <summary>
@@ -132,7 +132,7 @@ namespace Addon.Common
             // ResponseHeadersRead returns as soon as the headers arrive, so the status can be
             // checked before any body is read. The body stays on the open response for the chosen
             // handler to stream. The call blocks the current thread until the headers arrive.
-            return Utilities.alj(Utilities.either, FSharpAsync.RunSynchronously<HttpResponseMessage>(FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(downloaderResources.als, HttpCompletionOption.ResponseHeadersRead)), null, null), new ResponseStatusHandler(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData));
+            return Utilities.UsingResource(Utilities.either, FSharpAsync.RunSynchronously<HttpResponseMessage>(FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(downloaderResources.url, HttpCompletionOption.ResponseHeadersRead)), null, null), new ResponseStatusHandler(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData));
         }
     }
     /// <summary>
@@ -175,7 +175,7 @@ namespace Addon.Common
             // When CreateWebProxyV1 returns a proxy, it is wrapped in a handler and then in a
             // client. When it returns none, a plain HttpClient with default settings is used. The
             // chosen client, with its handler, is disposed once the request is done.
-            return Utilities.alj(Utilities.either, OptionModule.DefaultWith<HttpClient>((new DefaultClientFactory()), OptionModule.Map<HttpClientHandler, HttpClient>((new ClientHandlerFactory()), OptionModule.Map<WebProxy, HttpClientHandler>((new ProxyHandlerFactory()), UtilitiesV1.CreateWebProxyV1(appstate)))), new DownloadRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
+            return Utilities.UsingResource(Utilities.either, OptionModule.DefaultWith<HttpClient>((new DefaultClientFactory()), OptionModule.Map<HttpClientHandler, HttpClient>((new ClientHandlerFactory()), OptionModule.Map<WebProxy, HttpClientHandler>((new ProxyHandlerFactory()), UtilitiesV1.CreateWebProxyV1(appstate)))), new DownloadRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
         }
     }
     /// <summary>
@@ -225,12 +225,12 @@ namespace Addon.Common
         {
             // The stored entity tag is read each time this step runs, so an entry deleted after an
             // earlier failure forces a full download.
-            FSharpOption<string> cachedEtag = appstate.RequestEntry(downloaderResources.alv);
+            FSharpOption<string> cachedEtag = appstate.RequestEntry(downloaderResources.etagKey);
             // A partial request is only tried when both a stored entity tag and an on-disk size
             // exist. PartialRequestResolver may still settle on a full request or fail. If either
             // value is missing, the whole file is requested, because without the tag there is no
             // way to tell whether the bytes on disk match the server's copy.
-            return Utilities.either.Bind<UtilitiesV1.REQUEST_TYPE, ChoiceOverload<Unit>, Unit>((((cachedEtag != null) && (fileSizeOption != null)) ? (Utilities.ali(Utilities.either, new PartialRequestResolver(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value))) : (FSharpChoice<UtilitiesV1.REQUEST_TYPE, ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL))), new DownloadClientFactory(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
+            return Utilities.either.Bind<UtilitiesV1.REQUEST_TYPE, ChoiceOverload<Unit>, Unit>((((cachedEtag != null) && (fileSizeOption != null)) ? (Utilities.RunWorkflow(Utilities.either, new PartialRequestResolver(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value))) : (FSharpChoice<UtilitiesV1.REQUEST_TYPE, ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL))), new DownloadClientFactory(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
         }
     }
     [Serializable]

@@ -4,8 +4,6 @@ using System.Diagnostics;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Collections;
-using Strings = System.String;
-using LogMessage = System.String;
 using AddOn.Interfaces.V1;
 using FSharp.Data.Runtime.BaseTypes;
 using Addon.Interfaces.V2;
@@ -15,16 +13,16 @@ namespace Addon.Common
 {
     public static partial class UtilitiesV2
     {
-        internal sealed partial class TranslationResolver<T> : FSharpFunc<Unit, FSharpChoice<Strings, Utilities.ChoiceMessage>> {
+        internal sealed partial class TranslationResolver<T> : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>> {
             public T addon;
-            public Strings name;
-            public Strings language;
-            public Strings defaultLanguage;
+            public string name;
+            public string language;
+            public string defaultLanguage;
             public System.Reflection.Assembly notificationAssembly;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<LogMessage, Unit>>> logFunction;
+            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
             [DebuggerNonUserCodeAttribute]
-            internal TranslationResolver(T addon, Strings name, Strings language, Strings defaultLanguage, System.Reflection.Assembly notificationAssembly, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<LogMessage, Unit>>> logFunction) {
+            internal TranslationResolver(T addon, string name, string language, string defaultLanguage, System.Reflection.Assembly notificationAssembly, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction) {
                 this.addon = addon;
                 this.name = name;
                 this.language = language;
@@ -38,33 +36,32 @@ namespace Addon.Common
             /// message is DoNotTrigger leads to a second lookup in the default language. Any other
             /// result, success or failure, is returned unchanged.
             /// </summary>
-            public override FSharpChoice<Strings, Utilities.ChoiceMessage> Invoke(Unit unitVar) {
-                var r = Utilities.either;
+            public override FSharpChoice<string, Utilities.ChoiceMessage> Invoke(Unit unitVar) {
                 var response = Utilities.GetTranslation(this.name, this.language, this.notificationAssembly);
-                FSharpChoice<Strings, Utilities.ChoiceMessage> _arg6 = null;
+                FSharpChoice<string, Utilities.ChoiceMessage> result = null;
                 if (response.IsChoice2Of2) {
-                    var x = (FSharpChoice<Strings, Utilities.ChoiceMessage>.Choice2Of2)response;
+                    var failure = (FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)response;
                     // DoNotTrigger is the only failure that counts as a missing translation. Other
                     // ChoiceMessage cases pass straight through without a retry.
-                    if (x.Item.IsDoNotTrigger) {
-                        var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Strings, FSharpFunc<Strings, Strings>>>(new PrintfFormat<FSharpFunc<Strings, FSharpFunc<Strings, Strings>>, Unit, Strings, Strings, Tuple<Strings, Strings>>("warning: %s_%s_missing"));
-                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<LogMessage, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Warn, FSharpFunc<Strings, Strings>.InvokeFast<Strings>(new StringPipelineHead(format), this.language, this.name));
-                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<LogMessage, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Strings, Strings>>(new PrintfFormat<FSharpFunc<Strings, Strings>, Unit, Strings, Strings, Strings>("Attempting to retrieve default language: %s")).Invoke(this.defaultLanguage));
+                    if (failure.Item.IsDoNotTrigger) {
+                        var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("warning: %s_%s_missing"));
+                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Warn, FSharpFunc<string, string>.InvokeFast<string>(new StringPipelineHead(format), this.language, this.name));
+                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Attempting to retrieve default language: %s")).Invoke(this.defaultLanguage));
                         // The default language is tried once. Its result, success or failure,
                         // replaces the first response.
-                        _arg6 = Utilities.GetTranslation(this.name, this.defaultLanguage, this.notificationAssembly);
+                        result = Utilities.GetTranslation(this.name, this.defaultLanguage, this.notificationAssembly);
                     } else {
-                        _arg6 = response;
+                        result = response;
                     }
                 } else {
-                    _arg6 = response;
+                    result = response;
                 }
-                return r.ReturnFrom(_arg6);
+                return Utilities.either.ReturnFrom(result);
             }
         }
 
         [Serializable]
-        internal sealed class ErrorLogInvoker : OptimizedClosures.FSharpFunc<string, int, LogMessage, Unit> {
+        internal sealed class ErrorLogInvoker : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ILoggerAdapterV1 logger;
             [DebuggerNonUserCode]
@@ -75,14 +72,14 @@ namespace Addon.Common
             /// Forwards the call to the adapter's Error method with the arguments in the same
             /// order. The unit result is represented as null.
             /// </summary>
-            public override Unit Invoke(string arg00, int arg10, LogMessage arg20) {
-                this.logger.Error(arg00, arg10, arg20);
+            public override Unit Invoke(string addonId, int addonVersion, string message) {
+                this.logger.Error(addonId, addonVersion, message);
                 return null;
             }
         }
 
         [Serializable]
-        internal sealed class WarnLogInvoker : OptimizedClosures.FSharpFunc<string, int, LogMessage, Unit> {
+        internal sealed class WarnLogInvoker : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ILoggerAdapterV1 logger;
             [DebuggerNonUserCode]
@@ -92,14 +89,14 @@ namespace Addon.Common
             /// <summary>
             /// Forwards the call to the adapter's Warn method with the arguments unchanged.
             /// </summary>
-            public override Unit Invoke(string arg00, int arg10, LogMessage arg20) {
-                this.logger.Warn(arg00, arg10, arg20);
+            public override Unit Invoke(string addonId, int addonVersion, string message) {
+                this.logger.Warn(addonId, addonVersion, message);
                 return null;
             }
         }
 
         [Serializable]
-        internal sealed class InfoLogInvoker : OptimizedClosures.FSharpFunc<string, int, LogMessage, Unit> {
+        internal sealed class InfoLogInvoker : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ILoggerAdapterV1 logger;
             [DebuggerNonUserCode]
@@ -109,14 +106,14 @@ namespace Addon.Common
             /// <summary>
             /// Forwards the call to the adapter's Info method with the arguments unchanged.
             /// </summary>
-            public override Unit Invoke(string arg00, int arg10, LogMessage arg20) {
-                this.logger.Info(arg00, arg10, arg20);
+            public override Unit Invoke(string addonId, int addonVersion, string message) {
+                this.logger.Info(addonId, addonVersion, message);
                 return null;
             }
         }
 
         [Serializable]
-        internal sealed class DebugLogInvoker : OptimizedClosures.FSharpFunc<string, int, LogMessage, Unit> {
+        internal sealed class DebugLogInvoker : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ILoggerAdapterV1 logger;
             [DebuggerNonUserCode]
@@ -126,8 +123,8 @@ namespace Addon.Common
             /// <summary>
             /// Forwards the call to the adapter's Debug method with the arguments unchanged.
             /// </summary>
-            public override Unit Invoke(string arg00, int arg10, LogMessage arg20) {
-                this.logger.Debug(arg00, arg10, arg20);
+            public override Unit Invoke(string addonId, int addonVersion, string message) {
+                this.logger.Debug(addonId, addonVersion, message);
                 return null;
             }
         }
@@ -139,9 +136,9 @@ namespace Addon.Common
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public Utilities.LogLevel level;
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
-            public LogMessage msg;
+            public string msg;
             [DebuggerNonUserCode]
-            internal LogDispatcher(T addon, Utilities.LogLevel level, LogMessage msg) {
+            internal LogDispatcher(T addon, Utilities.LogLevel level, string msg) {
                 this.addon = addon;
                 this.level = level;
                 this.msg = msg;
@@ -151,7 +148,7 @@ namespace Addon.Common
             /// own invoker. Every other tag, including Error, goes to the error invoker.
             /// </summary>
             public override Unit Invoke(ILoggerAdapterV1 logger) {
-                OptimizedClosures.FSharpFunc<string, int, LogMessage, Unit> logInvoker;
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> logInvoker;
                 // Any LogLevel tag not listed below falls through to the default branch and is
                 // logged as an error.
                 switch (this.level.Tag) {
@@ -202,7 +199,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class LogMessageHandler<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, LogMessage, Unit> {
+        internal sealed class LogMessageHandler<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit> {
             [DebuggerNonUserCode]
             internal LogMessageHandler() {
             }
@@ -211,7 +208,7 @@ namespace Addon.Common
             /// reply. If no parameters are loaded yet (None), the message is silently dropped and
             /// nothing is logged.
             /// </summary>
-            public override Unit Invoke(T addon, Utilities.LogLevel level, LogMessage msg) {
+            public override Unit Invoke(T addon, Utilities.LogLevel level, string msg) {
                 // Iterate runs the dispatcher only when the mapped option is Some, so a missing
                 // logger adapter is never dereferenced here.
                 OptionModule.Iterate<ILoggerAdapterV1>(
@@ -235,8 +232,8 @@ namespace Addon.Common
             /// Forwards the last argument to the partly applied formatter and returns the finished
             /// string.
             /// </summary>
-            public override string Invoke(string arg20) {
-                return this.Next.Invoke(arg20);
+            public override string Invoke(string value) {
+                return this.Next.Invoke(value);
             }
         }
 
@@ -252,23 +249,23 @@ namespace Addon.Common
             /// Applies the first curried argument, then wraps the remaining one-argument function
             /// so the second argument is applied through the tail.
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10) {
-                var next = this.Next.Invoke(arg10);
+            public override FSharpFunc<string, string> Invoke(string value) {
+                var next = this.Next.Invoke(value);
                 return new StringPipelineTail(next);
             }
         }
 
         [Serializable]
-        internal sealed class JsonTranslationResolver<T> : FSharpFunc<Unit, FSharpChoice<Strings, Utilities.ChoiceMessage>> {
+        internal sealed class JsonTranslationResolver<T> : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>> {
             public T addon;
-            public Strings name;
-            public Strings language;
-            public Strings defaultLanguage;
+            public string name;
+            public string language;
+            public string defaultLanguage;
             public IJsonDocument[] jsonTranslations;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<LogMessage, Unit>>> logFunction;
+            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
             [DebuggerNonUserCodeAttribute]
-            internal JsonTranslationResolver(T addon, Strings name, Strings language, Strings defaultLanguage, IJsonDocument[] jsonTranslations, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<LogMessage, Unit>>> logFunction) {
+            internal JsonTranslationResolver(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction) {
                 this.addon = addon;
                 this.name = name;
                 this.language = language;
@@ -283,35 +280,34 @@ namespace Addon.Common
             /// defaultLanguage once. If that lookup also fails, its failure is returned as is, with
             /// no further fallback.
             /// </summary>
-            public override FSharpChoice<Strings, Utilities.ChoiceMessage> Invoke(Unit unitVar) {
-                var r = Utilities.either;
+            public override FSharpChoice<string, Utilities.ChoiceMessage> Invoke(Unit unitVar) {
                 var response = Utilities.GetTranslationFromJson(this.name, this.language, this.jsonTranslations);
-                FSharpChoice<Strings, Utilities.ChoiceMessage> _arg6 = null;
+                FSharpChoice<string, Utilities.ChoiceMessage> result = null;
                 if (response.IsChoice2Of2) {
-                    var x = (FSharpChoice<Strings, Utilities.ChoiceMessage>.Choice2Of2)response;
+                    var failure = (FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)response;
                     // DoNotTrigger is the only failure that counts as a missing translation. Other
                     // ChoiceMessage cases pass straight through without a retry.
-                    if (x.Item.IsDoNotTrigger) {
+                    if (failure.Item.IsDoNotTrigger) {
                         // The format takes language first, then name. For example, language "de"
                         // and name "keyPress" give "warning: de_keyPress_missing". Swapping the
                         // two arguments changes the logged key.
-                        var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Strings, FSharpFunc<Strings, Strings>>>(new PrintfFormat<FSharpFunc<Strings, FSharpFunc<Strings, Strings>>, Unit, Strings, Strings, Tuple<Strings, Strings>>("warning: %s_%s_missing"));
+                        var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("warning: %s_%s_missing"));
                         // The warning is logged before the fallback lookup, so it is recorded even
                         // if the default language also fails.
-                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<LogMessage, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Warn, FSharpFunc<Strings, Strings>.InvokeFast<Strings>(new StringPipelineHead(format), this.language, this.name));
-                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<LogMessage, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Strings, Strings>>(new PrintfFormat<FSharpFunc<Strings, Strings>, Unit, Strings, Strings, Strings>("Attempting to retrieve default language: %s")).Invoke(this.defaultLanguage));
+                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Warn, FSharpFunc<string, string>.InvokeFast<string>(new StringPipelineHead(format), this.language, this.name));
+                        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Attempting to retrieve default language: %s")).Invoke(this.defaultLanguage));
                         // The result of the default-language lookup replaces the first response
                         // completely. The caller never sees that the first lookup failed.
-                        _arg6 = Utilities.GetTranslationFromJson(this.name, this.defaultLanguage, this.jsonTranslations);
+                        result = Utilities.GetTranslationFromJson(this.name, this.defaultLanguage, this.jsonTranslations);
                     } else {
-                        _arg6 = response;
+                        result = response;
                     }
                 } else {
-                    _arg6 = response;
+                    result = response;
                 }
                 // The chosen result is handed to the either builder through ReturnFrom, so a
                 // failure keeps propagating as Choice2Of2.
-                return r.ReturnFrom(_arg6);
+                return Utilities.either.ReturnFrom(result);
             }
         }
 
@@ -323,8 +319,8 @@ namespace Addon.Common
             internal StringPipelineTailAlt(FSharpFunc<string, string> next) {
                 this.Next = next;
             }
-            public override string Invoke(string arg20) {
-                return this.Next.Invoke(arg20);
+            public override string Invoke(string value) {
+                return this.Next.Invoke(value);
             }
         }
 
@@ -336,8 +332,8 @@ namespace Addon.Common
             internal StringPipelineHeadAlt(FSharpFunc<string, FSharpFunc<string, string>> next) {
                 this.Next = next;
             }
-            public override FSharpFunc<string, string> Invoke(string arg10) {
-                var next = this.Next.Invoke(arg10);
+            public override FSharpFunc<string, string> Invoke(string value) {
+                var next = this.Next.Invoke(value);
                 return new StringPipelineTailAlt(next);
             }
         }
@@ -381,8 +377,8 @@ namespace Addon.Common
             internal StringPipelineTailC(FSharpFunc<string, string> next) {
                 this.Next = next;
             }
-            public override string Invoke(string arg30) {
-                return this.Next.Invoke(arg30);
+            public override string Invoke(string value) {
+                return this.Next.Invoke(value);
             }
         }
 
@@ -394,8 +390,8 @@ namespace Addon.Common
             internal StringPipelineHeadB(FSharpFunc<string, FSharpFunc<string, string>> next) {
                 this.Next = next;
             }
-            public override FSharpFunc<string, string> Invoke(string arg20) {
-                var next = this.Next.Invoke(arg20);
+            public override FSharpFunc<string, string> Invoke(string value) {
+                var next = this.Next.Invoke(value);
                 return new StringPipelineTailC(next);
             }
         }
@@ -412,8 +408,8 @@ namespace Addon.Common
             /// Applies the first of three curried arguments and returns a two-argument stage built
             /// on the head and tail wrappers.
             /// </summary>
-            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10) {
-                var next = this.Next.Invoke(arg10);
+            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string value) {
+                var next = this.Next.Invoke(value);
                 return new StringPipelineHeadB(next);
             }
         }
@@ -426,8 +422,8 @@ namespace Addon.Common
             internal StringPipelineTailD(FSharpFunc<string, string> next) {
                 this.Next = next;
             }
-            public override string Invoke(string arg20) {
-                return this.Next.Invoke(arg20);
+            public override string Invoke(string value) {
+                return this.Next.Invoke(value);
             }
         }
 
@@ -439,8 +435,8 @@ namespace Addon.Common
             internal StringPipelineHeadD(FSharpFunc<string, FSharpFunc<string, string>> next) {
                 this.Next = next;
             }
-            public override FSharpFunc<string, string> Invoke(string arg10) {
-                var next = this.Next.Invoke(arg10);
+            public override FSharpFunc<string, string> Invoke(string value) {
+                var next = this.Next.Invoke(value);
                 return new StringPipelineTailD(next);
             }
         }
@@ -451,11 +447,11 @@ namespace Addon.Common
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public Utilities.AddonActionStrings action;
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
-            public FSharpOption<Strings> details;
+            public FSharpOption<string> details;
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
-            public FSharpOption<FSharpMap<Strings, Strings>> metaData;
+            public FSharpOption<FSharpMap<string, string>> metaData;
             [DebuggerNonUserCodeAttribute]
-            internal TelemetryActionClosure(T addon, Utilities.AddonActionStrings action, FSharpOption<Strings> details, FSharpOption<FSharpMap<Strings, Strings>> metaData) {
+            internal TelemetryActionClosure(T addon, Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData) {
                 this.addon = addon;
                 this.action = action;
                 this.details = details;

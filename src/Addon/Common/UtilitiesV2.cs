@@ -382,7 +382,7 @@ namespace Addon.Common
       // failure_download_resume_helper, so callers only ever receive a Choice.
       try
       {
-        either = Utilities.ali<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ConditionalDownloadWithResume<T>(addon, appstate, downloaderResources, dlHelper, logAgent, trackIfSuccess));
+        either = Utilities.RunWorkflow<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ConditionalDownloadWithResume<T>(addon, appstate, downloaderResources, dlHelper, logAgent, trackIfSuccess));
       }
       catch (Exception ex)
       {
@@ -413,7 +413,7 @@ namespace Addon.Common
       {
         // Exceptions are wrapped as an EarlyFailure so they follow the same path as failures the
         // workflow reports itself.
-        result = Utilities.ali<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.ResumeDownloadCheck<T>(addon, appstate, downloaderResources, logAgent, trackIfSuccess, failureStepE, failureStepF, failureStepM, failureStepP));
+        result = Utilities.RunWorkflow<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.ResumeDownloadCheck<T>(addon, appstate, downloaderResources, logAgent, trackIfSuccess, failureStepE, failureStepF, failureStepM, failureStepP));
       }
       catch (Exception ex)
       {
@@ -447,7 +447,7 @@ namespace Addon.Common
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> trackAction2 = new UtilitiesV2.ParameterStateLogger<T>();
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.AddonLogDispatcher<T>();
 
-      return Utilities.ali<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, trackAction2, logAgent));
+      return Utilities.RunWorkflow<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, trackAction2, logAgent));
     }
 
     /// <summary>
@@ -460,7 +460,7 @@ namespace Addon.Common
       FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> trackManifest = new UtilitiesV2.DownloadManifestFlow<T>(trackAction);
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.CsvLogWriter<T>();
 
-      return Utilities.ali<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ServiceTagCsvWorkflow<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, trackManifest, logAgent));
+      return Utilities.RunWorkflow<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ServiceTagCsvWorkflow<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, trackManifest, logAgent));
     }
     #endregion
     #region default translation
@@ -474,7 +474,7 @@ namespace Addon.Common
     {
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.LogMessageHandler<T>();
 
-      return Utilities.ali<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.TranslationResolver<T>(addon, name, language, defaultLanguage, notificationAssembly, logAgent));
+      return Utilities.RunWorkflow<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.TranslationResolver<T>(addon, name, language, defaultLanguage, notificationAssembly, logAgent));
     }
 
     /// <summary>
@@ -486,7 +486,7 @@ namespace Addon.Common
     {
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.LogMessageHandler<T>();
 
-      return Utilities.ali<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.JsonTranslationResolver<T>(addon, name, language, defaultLanguage, jsonTranslations, logAgent));
+      return Utilities.RunWorkflow<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.JsonTranslationResolver<T>(addon, name, language, defaultLanguage, jsonTranslations, logAgent));
     }
 
     #endregion
