@@ -91,7 +91,7 @@ public static partial class AddonLogFormatters
             {
                 // With no stored restart entry, the last boot time is estimated as now minus the
                 // milliseconds since start-up.
-                restartDate = DateTime.UtcNow.AddMilliseconds((double)(-Environment.TickCount64));
+                restartDate = DateTime.UtcNow.AddMilliseconds(-Environment.TickCount64);
             }
             else
             {

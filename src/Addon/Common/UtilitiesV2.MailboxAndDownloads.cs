@@ -203,12 +203,12 @@ namespace Addon.Common
 
         /// <summary>writeHelper: writes the response body to the local file, created or appended.</summary>
         [Serializable]
-        internal sealed class DownloadFailureStepE : FSharpTypeFunc
+        internal sealed class WriteHelper : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess;
 
-            internal DownloadFailureStepE(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess)
+            internal WriteHelper(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess)
             {
                 this.downloaderResources = downloaderResources;
                 this.trackIfSuccess = trackIfSuccess;
@@ -246,12 +246,12 @@ namespace Addon.Common
         /// fails with the given message.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadFailureStepF : FSharpTypeFunc
+        internal sealed class TryDeleteBaseDir : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess;
 
-            internal DownloadFailureStepF(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess)
+            internal TryDeleteBaseDir(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess)
             {
                 this.downloaderResources = downloaderResources;
                 this.trackIfSuccess = trackIfSuccess;
@@ -293,12 +293,12 @@ namespace Addon.Common
         /// else Verification "length_mismatch".
         /// </summary>
         [Serializable]
-        internal sealed class DownloadFailureStepM : FSharpTypeFunc
+        internal sealed class VerifyFile : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess;
 
-            internal DownloadFailureStepM(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess)
+            internal VerifyFile(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess)
             {
                 this.downloaderResources = downloaderResources;
                 this.trackIfSuccess = trackIfSuccess;
@@ -337,13 +337,13 @@ namespace Addon.Common
         /// requestHeader: the server's ETag of the url (None when it sends none), asked with HEAD.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadFailureStepP : FSharpTypeFunc
+        internal sealed class RequestHeader : FSharpTypeFunc
         {
             public IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess;
 
-            internal DownloadFailureStepP(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess)
+            internal RequestHeader(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;

@@ -10,9 +10,9 @@ namespace Addon.Common
 
     public static partial class UtilitiesV2
     {
-        internal sealed partial class AddonCallbackBundle<T> : FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>>
+        internal sealed partial class DownloadCompleteReporter<T> : FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>>
         {
-            internal AddonCallbackBundle(
+            internal DownloadCompleteReporter(
                 bool trackAction,
                 T addon,
                 string manifestUrl,
@@ -131,7 +131,7 @@ namespace Addon.Common
                 // therefore leaves a start event with no matching completion event.
                 return builder.Bind<byte[], Utilities.ChoiceMessage, byte[]>(
                     downloaded,
-                    new AddonCallbackBundle<T>(trackAction, addon, manifestUrl, telemetryFunction, logFunction));
+                    new DownloadCompleteReporter<T>(trackAction, addon, manifestUrl, telemetryFunction, logFunction));
             }
         }
 

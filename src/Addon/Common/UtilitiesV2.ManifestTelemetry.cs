@@ -349,13 +349,13 @@ namespace Addon.Common
                 FSharpFunc<string, FSharpFunc<int, FSharpFunc<string, Unit>>> writer;
                 switch (level.Tag)
                 {
-                    case 1:
+                    case Utilities.LogLevel.Tags.Warn:
                         writer = new LoggerWarnWriter(logger);
                         break;
-                    case 2:
+                    case Utilities.LogLevel.Tags.Info:
                         writer = new LoggerInfoWriter(logger);
                         break;
-                    case 3:
+                    case Utilities.LogLevel.Tags.Debug:
                         writer = new LoggerDebugWriter(logger);
                         break;
                     default:
@@ -464,7 +464,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class AddonCallbackBundle<T> : FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>>
+        internal sealed partial class DownloadCompleteReporter<T> : FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>>
         {
             /// <summary>
             /// When true, this marks that add-on actions should also be reported through

@@ -89,7 +89,7 @@ namespace Addon.Common
             {
                 // Logs at Info through the supplied log function before any state or disk access,
                 // so each attempt leaves a trace even when it ends early.
-                FSharpFunc<T, Utilities.LogLevel>.InvokeFast(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)downloaderResources.url).ToString()));
+                FSharpFunc<T, Utilities.LogLevel>.InvokeFast(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.url.ToString()));
                 // The stored entry is read before the file is sized. Both values are passed on to
                 // the next step, so later steps use this same snapshot and do not read the entry
                 // again.
@@ -116,7 +116,7 @@ namespace Addon.Common
                 {
                     // Reports the skip as a Verification action with detail "file_on_disk" and no
                     // metadata, before the chain short-circuits.
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), (FSharpOption<FSharpMap<string, string>>)null, Utilities.LogLevel.Info);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
                     // Choice2Of2 with EarlySuccess short-circuits the either builder, so the bound
                     // gate below never runs and no allowed-check or request is made for a complete
                     // file.

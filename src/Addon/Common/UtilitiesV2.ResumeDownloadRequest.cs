@@ -104,15 +104,15 @@ namespace Addon.Common
             // client sends. Each request gets a fresh client from DownloadClientFactory, so
             // defaults from one attempt never carry over to the next.
             client.DefaultRequestHeaders.ConnectionClose = true;
-            ((System.Net.Http.Headers.HttpHeaders) (client.DefaultRequestHeaders)).Add("User-Agent", "MelvaTo Addon");
+            client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
             // Metadata carrying this request's guid. The same map goes to the response handlers,
             // so every log and track entry for this request can be correlated.
-            FSharpMap<string, string> defaultMeta = new FSharpMap<string, string>(((IEnumerable<Tuple<string, string>>) (new RequestGuidMetaData(requestGuid, 0, null))));
+            FSharpMap<string, string> defaultMeta = new FSharpMap<string, string>(new RequestGuidMetaData(requestGuid, 0, null));
             FSharpOption<FSharpMap<string, string>> defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(defaultMeta);
             // A PARTIAL request adds the Range header and logs "get_partial" with the range
             // metadata. Every other request type omits Range and logs "get_full" with the default
             // metadata.
-            if ((object) (requestType) is UtilitiesV1.REQUEST_TYPE.PARTIAL)
+            if (requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL)
             {
                 UtilitiesV1.REQUEST_TYPE.PARTIAL partial = (UtilitiesV1.REQUEST_TYPE.PARTIAL) requestType;
                 long rangeStart = partial.item2;
@@ -121,8 +121,8 @@ namespace Addon.Common
                 // expected to be the size already on disk, so the server sends only the missing
                 // tail.
                 string str = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>(("bytes=%i-"))).Invoke(rangeStart);
-                ((System.Net.Http.Headers.HttpHeaders)(client.DefaultRequestHeaders)).Add("Range", str);
-                FSharpMap<string, string> rangeMetaData = new FSharpMap<string, string>(((IEnumerable<Tuple<string, string>>)(new RangeMetaData(requestGuid, rangeStart, 0, null))));
+                client.DefaultRequestHeaders.Add("Range", str);
+                FSharpMap<string, string> rangeMetaData = new FSharpMap<string, string>(new RangeMetaData(requestGuid, rangeStart, 0, null));
                 FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(rangeMetaData), Utilities.LogLevel.Info);
             }
             else

@@ -36,7 +36,7 @@ namespace Addon.Common
       [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
       public static LoadParameterMsgsV2 NewLoad(LoadParametersV2 item)
       {
-        return (LoadParameterMsgsV2)(new LoadParameterMsgsV2.Load(item));
+        return new LoadParameterMsgsV2.Load(item);
       }
 
       [DebuggerNonUserCode, DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -69,16 +69,7 @@ namespace Addon.Common
         [DebuggerNonUserCode]
         get
         {
-          int num;
-          if (this is UtilitiesV2.LoadParameterMsgsV2.GetAdapters)
-          {
-            num = 1;
-          }
-          else
-          {
-            num = 0;
-          }
-          return num;
+          return this is UtilitiesV2.LoadParameterMsgsV2.GetAdapters ? 1 : 0;
         }
       }
 
@@ -101,11 +92,9 @@ namespace Addon.Common
         // so the zero return is not reached.
         if (this != null)
         {
-          int num = 0;
-          UtilitiesV2.LoadParameterMsgsV2.Load load;
-          if (this is UtilitiesV2.LoadParameterMsgsV2.Load)
+          int num;
+          if (this is UtilitiesV2.LoadParameterMsgsV2.Load load)
           {
-            load = (UtilitiesV2.LoadParameterMsgsV2.Load)((this != null) ? this : null);
             num = 0;
             // Mixes the case index (0 for Load) into the payload hash with the golden-ratio
             // constant, so a Load and a GetAdapters with equal-hashing payloads still tend to hash
@@ -113,7 +102,7 @@ namespace Addon.Common
             num = -1640531527 + (load.item.GetHashCode(comp) + ((num << 6) + (num >> 2)));
             return num;
           }
-          UtilitiesV2.LoadParameterMsgsV2.GetAdapters getAdapters = (UtilitiesV2.LoadParameterMsgsV2.GetAdapters)((this != null) ? this : null);
+          UtilitiesV2.LoadParameterMsgsV2.GetAdapters getAdapters = (UtilitiesV2.LoadParameterMsgsV2.GetAdapters)this;
           num = 1;
           // Same mixing as the Load branch but seeded with case index 1, so GetAdapters hashes
           // start from a different value.
@@ -125,65 +114,31 @@ namespace Addon.Common
 
       public sealed override int GetHashCode()
       {
-        IEqualityComparer genericEqualityComparer;
-
-        genericEqualityComparer = LanguagePrimitives.GenericEqualityComparer;
-        return this.GetHashCode(genericEqualityComparer);
+        return this.GetHashCode(LanguagePrimitives.GenericEqualityComparer);
       }
 
       public bool Equals(object obj, IEqualityComparer comp)
       {
         if (this != null)
         {
-          UtilitiesV2.LoadParameterMsgsV2 loadParameterMsgsV = obj as UtilitiesV2.LoadParameterMsgsV2;
-          if (loadParameterMsgsV != null)
+          UtilitiesV2.LoadParameterMsgsV2 other = obj as UtilitiesV2.LoadParameterMsgsV2;
+          if (other != null)
           {
-            int num;
-            UtilitiesV2.LoadParameterMsgsV2 loadParameterMsgsV2 = this;
-            int num2;
-            if (loadParameterMsgsV2 is UtilitiesV2.LoadParameterMsgsV2.GetAdapters)
-            {
-              num2 = 1;
-            }
-            else
-            {
-              num2 = 0;
-            }
-            num = num2;
-            int num3;
-            UtilitiesV2.LoadParameterMsgsV2 loadParameterMsgsV3 = loadParameterMsgsV;
-            int num4;
-            if (loadParameterMsgsV3 is UtilitiesV2.LoadParameterMsgsV2.GetAdapters)
-            {
-              num4 = 1;
-            }
-            else
-            {
-              num4 = 0;
-            }
-            num3 = num4;
             // Values of different union cases are never equal, so the payloads are compared only
             // after the Tag check.
-            if (num == num3)
+            if (this.Tag == other.Tag)
             {
-              UtilitiesV2.LoadParameterMsgsV2.Load load;
-              UtilitiesV2.LoadParameterMsgsV2.Load load2;
-              LoadParametersV2 item;
-              LoadParametersV2 item2;
-              if (this is UtilitiesV2.LoadParameterMsgsV2.Load)
+              if (this is UtilitiesV2.LoadParameterMsgsV2.Load load)
               {
                 // Both sides report the same Tag, so when this is a Load the other must be a Load
                 // too; the cast cannot fail.
-                load = (UtilitiesV2.LoadParameterMsgsV2.Load)((this != null) ? this : null);
-                load2 = (UtilitiesV2.LoadParameterMsgsV2.Load)((loadParameterMsgsV != null) ? loadParameterMsgsV : null);
-                item = load.item;
-                item2 = load2.item;
-                return item.Equals((object)item2, comp);
+                UtilitiesV2.LoadParameterMsgsV2.Load load2 = (UtilitiesV2.LoadParameterMsgsV2.Load)other;
+                return load.item.Equals(load2.item, comp);
               }
               // Only two cases exist, so a matching Tag that is not Load means both sides are
               // GetAdapters.
-              UtilitiesV2.LoadParameterMsgsV2.GetAdapters getAdapters = (UtilitiesV2.LoadParameterMsgsV2.GetAdapters)((this != null) ? this : null);
-              UtilitiesV2.LoadParameterMsgsV2.GetAdapters getAdapters2 = (UtilitiesV2.LoadParameterMsgsV2.GetAdapters)((loadParameterMsgsV != null) ? loadParameterMsgsV : null);
+              UtilitiesV2.LoadParameterMsgsV2.GetAdapters getAdapters = (UtilitiesV2.LoadParameterMsgsV2.GetAdapters)this;
+              UtilitiesV2.LoadParameterMsgsV2.GetAdapters getAdapters2 = (UtilitiesV2.LoadParameterMsgsV2.GetAdapters)other;
               return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>>>(comp, getAdapters.item, getAdapters2.item);
             }
             return false;
@@ -203,9 +158,7 @@ namespace Addon.Common
           {
             if (obj != null)
             {
-              IEqualityComparer genericEqualityComparer = LanguagePrimitives.GenericEqualityComparer;
-
-              return this.Equals(obj, genericEqualityComparer);
+              return this.Equals(obj, LanguagePrimitives.GenericEqualityComparer);
             }
             return false;
           }
@@ -252,7 +205,7 @@ namespace Addon.Common
     {
       // PostAndReply with a null timeout waits with no limit, so this call blocks until the
       // mailbox answers.
-      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.AddonActionNotifier<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.TelemetryLoggerTupleSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.AdapterRequestMessageFactory(), (FSharpOption<int>)null)));
+      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.AddonActionNotifier<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.TelemetryLoggerTupleSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.AdapterRequestMessageFactory(), null)));
     }
 
     #endregion
@@ -268,7 +221,7 @@ namespace Addon.Common
     {
       // Blocks with no timeout, just like telemetry, so a mailbox that has stopped would stall the
       // caller here.
-      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogMessageRequest<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector2(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory3(), (FSharpOption<int>)null)));
+      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogMessageRequest<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector2(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory3(), null)));
     }
 
     #endregion
@@ -279,7 +232,7 @@ namespace Addon.Common
     {
       get
       {
-        return d.j.Common.UtilitiesV2.ChildDevicesFn;
+        return d.j.Common.UtilitiesV2.FlattenDeviceTreeFn;
       }
     }
 
@@ -288,7 +241,7 @@ namespace Addon.Common
     {
       get
       {
-        return d.j.Common.UtilitiesV2.ChildPropertiesFn;
+        return d.j.Common.UtilitiesV2.FlattenPropertyTreeFn;
       }
     }
 
@@ -297,7 +250,7 @@ namespace Addon.Common
     {
       get
       {
-        return d.j.Common.UtilitiesV2.DeviceLookupFn;
+        return d.j.Common.UtilitiesV2.FindDeviceTreePropFn;
       }
     }
 
@@ -309,7 +262,7 @@ namespace Addon.Common
     {
       get
       {
-        return d.j.Common.UtilitiesV2.DeviceNameFn;
+        return d.j.Common.UtilitiesV2.ServiceTagFn;
       }
     }
 
@@ -334,7 +287,7 @@ namespace Addon.Common
     {
       get
       {
-        return d.j.Common.UtilitiesV2.AppStateSaver;
+        return d.j.Common.UtilitiesV2.DownloadAllowedFn;
       }
     }
 
@@ -361,7 +314,7 @@ namespace Addon.Common
     {
       get
       {
-        return d.j.Common.UtilitiesV2.AppStateValueLoader;
+        return d.j.Common.UtilitiesV2.ETagRequestFn;
       }
     }
 
@@ -398,13 +351,13 @@ namespace Addon.Common
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> trackAction = new UtilitiesV2.AddonActionDispatcher<T>();
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logAgent = new UtilitiesV2.CsvLogWriter<T>();
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> trackIfSuccess = new UtilitiesV2.DownloadActionLogStep<T>(addon, downloaderResources, trackAction, logAgent);
-      // The generic steps the response handlers share: E writes the body to the local file, F
-      // deletes the download folder and fails, M verifies the file's length, P asks the server
-      // for its ETag.
-      FSharpTypeFunc failureStepE = new UtilitiesV2.DownloadFailureStepE(downloaderResources, trackIfSuccess);
-      FSharpTypeFunc failureStepF = new UtilitiesV2.DownloadFailureStepF(downloaderResources, trackIfSuccess);
-      FSharpTypeFunc failureStepM = new UtilitiesV2.DownloadFailureStepM(downloaderResources, trackIfSuccess);
-      FSharpTypeFunc failureStepP = new UtilitiesV2.DownloadFailureStepP(appstate, downloaderResources, trackIfSuccess);
+      // The generic steps the response handlers share: writeHelper writes the body to the local
+      // file, tryDeleteBaseDir deletes the download folder and fails, verifyFile checks the
+      // file's length, requestHeader asks the server for its ETag.
+      FSharpTypeFunc writeHelper = new UtilitiesV2.WriteHelper(downloaderResources, trackIfSuccess);
+      FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.TryDeleteBaseDir(downloaderResources, trackIfSuccess);
+      FSharpTypeFunc verifyFile = new UtilitiesV2.VerifyFile(downloaderResources, trackIfSuccess);
+      FSharpTypeFunc requestHeader = new UtilitiesV2.RequestHeader(appstate, downloaderResources, trackIfSuccess);
 
       FSharpChoice<Unit, Utilities.ChoiceMessage> either;
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> result;
@@ -413,7 +366,7 @@ namespace Addon.Common
       {
         // Exceptions are wrapped as an EarlyFailure so they follow the same path as failures the
         // workflow reports itself.
-        result = Utilities.RunWorkflow<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.ResumeDownloadCheck<T>(addon, appstate, downloaderResources, logAgent, trackIfSuccess, failureStepE, failureStepF, failureStepM, failureStepP));
+        result = Utilities.RunWorkflow<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.ResumeDownloadCheck<T>(addon, appstate, downloaderResources, logAgent, trackIfSuccess, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
       }
       catch (Exception ex)
       {

@@ -19,19 +19,19 @@ namespace d.j.Common
             FSharpMailboxProcessor<Addon.Common.UtilitiesV2.LoadParameterMsgsV2>.Start(new Addon.Common.UtilitiesV2.ParameterMailboxLoop(), null);
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<DeviceV1, FSharpList<DeviceV1>> ChildDevicesFn = new Addon.Common.UtilitiesV2.DeviceTreeFlattener();
+        internal static readonly FSharpFunc<DeviceV1, FSharpList<DeviceV1>> FlattenDeviceTreeFn = new Addon.Common.UtilitiesV2.DeviceTreeFlattener();
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<DevicePropertyV1, FSharpList<DevicePropertyV1>> ChildPropertiesFn = new Addon.Common.UtilitiesV2.PropertyTreeFlattener();
+        internal static readonly FSharpFunc<DevicePropertyV1, FSharpList<DevicePropertyV1>> FlattenPropertyTreeFn = new Addon.Common.UtilitiesV2.PropertyTreeFlattener();
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<string, FSharpFunc<DeviceV1, FSharpOption<string>>> DeviceLookupFn = new Addon.Common.UtilitiesV2.DeviceTreePropertyFinder();
+        internal static readonly FSharpFunc<string, FSharpFunc<DeviceV1, FSharpOption<string>>> FindDeviceTreePropFn = new Addon.Common.UtilitiesV2.DeviceTreePropertyFinder();
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<FSharpOption<DeviceV1>, FSharpOption<string>> DeviceNameFn = new Addon.Common.UtilitiesV2.ServiceTagGetter();
+        internal static readonly FSharpFunc<FSharpOption<DeviceV1>, FSharpOption<string>> ServiceTagFn = new Addon.Common.UtilitiesV2.ServiceTagGetter();
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, Addon.Common.Utilities.ChoiceMessage>> AppStateSaver = new Addon.Common.UtilitiesV2.DownloadAllowedCheck();
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, Addon.Common.Utilities.ChoiceMessage>> DownloadAllowedFn = new Addon.Common.UtilitiesV2.DownloadAllowedCheck();
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<Addon.Common.Utilities.ProxySettings>> ProxySettingsLoader = new Addon.Common.UtilitiesV2.ProxySettingsGetter();
@@ -40,6 +40,6 @@ namespace d.j.Common
         internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<WebProxy>> WebProxyLoader = new Addon.Common.UtilitiesV2.WebProxyFactory();
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage>>> AppStateValueLoader = new Addon.Common.UtilitiesV2.ETagRequester();
+        internal static readonly FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage>>> ETagRequestFn = new Addon.Common.UtilitiesV2.ETagRequester();
     }
 }
