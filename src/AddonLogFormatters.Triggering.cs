@@ -18,9 +18,7 @@ public static partial class AddonLogFormatters
         {
             // Hardware-id values come from the whole flattened tree, not just the filtered system
             // devices, so a matching device anywhere in the tree counts.
-            IEnumerable<string> propertyValues = SeqModule.Concat<IEnumerable<string>, string>(SeqModule.Map(new LowercasedPropertyValues(), SeqModule.Filter(new IsWinPrimaryHardwareIdProperty(), SeqModule.Concat<IEnumerable<DevicePropertyV1>, DevicePropertyV1>(SeqModule.Map(new FlattenDeviceTreeProperties(), flatDeviceTree)))));
-
-            IEnumerable<string> hardwareIdValues = propertyValues;
+            IEnumerable<string> hardwareIdValues = SeqModule.Concat<IEnumerable<string>, string>(SeqModule.Map(new LowercasedPropertyValues(), SeqModule.Filter(new IsWinPrimaryHardwareIdProperty(), SeqModule.Concat<IEnumerable<DevicePropertyV1>, DevicePropertyV1>(SeqModule.Map(new FlattenDeviceTreeProperties(), flatDeviceTree)))));
 
             var productMatch = TestInterface.tryFindHorizon15(t1ProductValues);
 
@@ -81,9 +79,7 @@ public static partial class AddonLogFormatters
 
         public override FSharpChoice<string, ChoiceMessage> Invoke(Unit unit)
         {
-            IEnumerable<string> propertyValues = SeqModule.Concat<IEnumerable<string>, string>(SeqModule.Map(new PropertyValuesLowercased(), SeqModule.Filter(new IsT1ProductProperty(), (SeqModule.Concat<IEnumerable<DevicePropertyV1>, DevicePropertyV1>(SeqModule.Map(new FlattenDeviceProperties(), systemDevices))))));
-
-            IEnumerable<string> t1ProductValues = propertyValues;
+            IEnumerable<string> t1ProductValues = SeqModule.Concat<IEnumerable<string>, string>(SeqModule.Map(new PropertyValuesLowercased(), SeqModule.Filter(new IsT1ProductProperty(), (SeqModule.Concat<IEnumerable<DevicePropertyV1>, DevicePropertyV1>(SeqModule.Map(new FlattenDeviceProperties(), systemDevices))))));
 
             // The closure captures both the full flat tree and the T1 values, because its two
             // tests read different sources.
@@ -126,13 +122,9 @@ public static partial class AddonLogFormatters
 
             // The whole tree is flattened once here and passed down, so later steps search every
             // node without recursing again.
-            FSharpList<DeviceV1> flattened = FlattenDeviceTreeV2.Invoke(deviceTree);
+            FSharpList<DeviceV1> flatDeviceTree = FlattenDeviceTreeV2.Invoke(deviceTree);
 
-            var flatDeviceTree = flattened;
-
-            IEnumerable<DeviceV1> filtered = SeqModule.Filter(new DeviceFilter(), flatDeviceTree);
-
-            var systemDevices = filtered;
+            IEnumerable<DeviceV1> systemDevices = SeqModule.Filter(new DeviceFilter(), flatDeviceTree);
 
             PropertyPresenceCheck continuation = new PropertyPresenceCheck(appstate, flatDeviceTree, systemDevices);
 
@@ -205,14 +197,14 @@ public static partial class AddonLogFormatters
         public IAppStateDataStoreAdapterV1 appstate;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        public string cleanupKey;
+        public string destinationPath;
 
         [DebuggerNonUserCode]
-        internal MaxEntryCheck(LoadParametersV2 loadParameters, IAppStateDataStoreAdapterV1 appstate, string cleanupKey)
+        internal MaxEntryCheck(LoadParametersV2 loadParameters, IAppStateDataStoreAdapterV1 appstate, string destinationPath)
         {
             this.loadParameters = loadParameters;
             this.appstate = appstate;
-            this.cleanupKey = cleanupKey;
+            this.destinationPath = destinationPath;
         }
 
         public override FSharpChoice<string, ChoiceMessage> Invoke(Unit unit)
@@ -226,10 +218,10 @@ public static partial class AddonLogFormatters
 
             if (isMax)
             {
-                // Cleanup runs with the key handed down from CompleteEntryCheck, and it runs
+                // Cleanup runs on the path handed down from CompleteEntryCheck, and it runs
                 // before the DoNotTrigger is returned, so it happens even though nothing is
                 // offered.
-                TestInterface.cleanUpHelper(cleanupKey);
+                TestInterface.cleanUpHelper(destinationPath);
 
                 elseChoice = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewDoNotTrigger(new Tuple<string, FSharpOption<string>>("max", null)));
             }
@@ -261,9 +253,9 @@ public static partial class AddonLogFormatters
         /// property and finally product match. Each step only builds the next step as a closure,
         /// and bind decides whether that closure runs.
         /// </summary>
-        public override FSharpChoice<string, ChoiceMessage> Invoke(string cleanupKey)
+        public override FSharpChoice<string, ChoiceMessage> Invoke(string destinationPath)
         {
-            MaxEntryCheck continuation = new MaxEntryCheck(loadParameters, appstate, cleanupKey);
+            MaxEntryCheck continuation = new MaxEntryCheck(loadParameters, appstate, destinationPath);
 
             // The complete flag is checked before the max flag, so a device that has both reports
             // "complete".
@@ -273,9 +265,9 @@ public static partial class AddonLogFormatters
 
             if (isComplete)
             {
-                // This cleanup runs on the same key as the one in MaxEntryCheck. Only one of the
+                // This cleanup runs on the same path as the one in MaxEntryCheck. Only one of the
                 // two runs per call, because a complete device never reaches the max check.
-                TestInterface.cleanUpHelper(cleanupKey);
+                TestInterface.cleanUpHelper(destinationPath);
 
                 elseChoice = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewDoNotTrigger(new Tuple<string, FSharpOption<string>>("complete", null)));
             }

@@ -18,10 +18,10 @@ public static partial class AddonLogFormatters
         /// Logs the action with a fixed "system_idle" segment, then sends the same action to
         /// telemetry.
         /// </summary>
-        public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+        public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
         {
-            ITelemetryAdapterV1 telemetryAdapter = tupledArg.Item1;
-            ILoggerAdapterV1 loggerAdapter = tupledArg.Item2;
+            ITelemetryAdapterV1 telemetryAdapter = adapters.Item1;
+            ILoggerAdapterV1 loggerAdapter = adapters.Item2;
             // hiddenAddon, action, details and metaData are the captured closure fields. This
             // method only reads them.
             string id = this.hiddenAddon.Id;
@@ -57,14 +57,12 @@ public static partial class AddonLogFormatters
     [Serializable]
     internal sealed class AdapterPairFromParams : FSharpFunc<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
     {
-        public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV2 tupledArg)
+        public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV2 loadParameters)
         {
             // Only the two adapters are copied out of the load parameters. Their order in the
             // tuple (telemetry first, logger second) must match what the logger closures
             // destructure.
-            ITelemetryAdapterV1 item = tupledArg.telemetryAdapter;
-            ILoggerAdapterV1 item2 = tupledArg.loggerAdapter;
-            return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(item, item2);
+            return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(loadParameters.telemetryAdapter, loadParameters.loggerAdapter);
         }
     }
 
@@ -210,10 +208,10 @@ public static partial class AddonLogFormatters
         /// Logs the action, plus metadata when present, then reports it to telemetry. Both adapters
         /// are expected non-null, because each is dereferenced without a check.
         /// </summary>
-        public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+        public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
         {
-            ITelemetryAdapterV1 telemetryAdapter = tupledArg.Item1;
-            ILoggerAdapterV1 loggerAdapter = tupledArg.Item2;
+            ITelemetryAdapterV1 telemetryAdapter = adapters.Item1;
+            ILoggerAdapterV1 loggerAdapter = adapters.Item2;
             // Id and Version are read once and shared by the log and telemetry calls, so both
             // record the same identity.
             string id = this.hiddenAddon.Id;
@@ -247,13 +245,11 @@ public static partial class AddonLogFormatters
     [Serializable]
     internal sealed class AdapterPairFromParamsAlt : FSharpFunc<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
     {
-        public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV2 tupledArg)
+        public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV2 loadParameters)
         {
             // Keep the tuple order telemetry-then-logger, because the logger closures read Item1
             // as telemetry and Item2 as logger.
-            ITelemetryAdapterV1 item = tupledArg.telemetryAdapter;
-            ILoggerAdapterV1 item2 = tupledArg.loggerAdapter;
-            return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(item, item2);
+            return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(loadParameters.telemetryAdapter, loadParameters.loggerAdapter);
         }
     }
 
@@ -454,10 +450,10 @@ public static partial class AddonLogFormatters
         /// Logs "action: details - meta" (each part only when present) at Info, then tracks the
         /// action with the raw options.
         /// </summary>
-        public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+        public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
         {
-            ITelemetryAdapterV1 telemetryAdapter = tupledArg.Item1;
-            ILoggerAdapterV1 loggerAdapter = tupledArg.Item2;
+            ITelemetryAdapterV1 telemetryAdapter = adapters.Item1;
+            ILoggerAdapterV1 loggerAdapter = adapters.Item2;
             string id = this.hiddenAddon.Id;
             int version = this.hiddenAddon.Version;
             FSharpOption<string> meta = OptionModule.Map<FSharpMap<string, string>, string>(new JoinMetaPairsAlt(), this.metaData);

@@ -106,7 +106,7 @@ namespace Addon.Common
             }
         }
 
-        /// <summary>A whole-file request, or a ranged one resuming at item2 bytes of a file whose ETag is item1.</summary>
+        /// <summary>A whole-file request, or a ranged one resuming at offset bytes of a file whose ETag is etag.</summary>
         [Serializable]
         public abstract class REQUEST_TYPE
         {
@@ -116,9 +116,9 @@ namespace Addon.Common
 
             public static REQUEST_TYPE FULL { get; } = new _FULL();
 
-            public static REQUEST_TYPE NewPARTIAL(string item1, long item2)
+            public static REQUEST_TYPE NewPARTIAL(string etag, long offset)
             {
-                return new PARTIAL(item1, item2);
+                return new PARTIAL(etag, offset);
             }
 
             [Serializable]
@@ -129,13 +129,13 @@ namespace Addon.Common
             [Serializable]
             public sealed class PARTIAL : REQUEST_TYPE
             {
-                internal readonly string item1;
-                internal readonly long item2;
+                internal readonly string etag;
+                internal readonly long offset;
 
-                internal PARTIAL(string item1, long item2)
+                internal PARTIAL(string etag, long offset)
                 {
-                    this.item1 = item1;
-                    this.item2 = item2;
+                    this.etag = etag;
+                    this.offset = offset;
                 }
             }
         }

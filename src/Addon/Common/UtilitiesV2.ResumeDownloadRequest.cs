@@ -115,7 +115,7 @@ namespace Addon.Common
             if (requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL)
             {
                 UtilitiesV1.REQUEST_TYPE.PARTIAL partial = (UtilitiesV1.REQUEST_TYPE.PARTIAL) requestType;
-                long rangeStart = partial.item2;
+                long rangeStart = partial.offset;
                 // Open-ended range from the byte offset to the end, e.g. an offset of 1048576
                 // gives "bytes=1048576-". The offset comes from REQUEST_TYPE.PARTIAL and is
                 // expected to be the size already on disk, so the server sends only the missing
