@@ -31,12 +31,11 @@ public static partial class AddonLogFormatters
             // two-part "%s: %s" form without the trailing metadata segment.
             if (meta != null)
             {
-                string m = meta.Value;
                 FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
                 // The middle argument is always the literal "system_idle". For example, with
                 // action "Start" and meta "a: 1;b: 2" the line reads "Start: system_idle - a: 1;b:
                 // 2".
-                loggerAdapter.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringFunction(format), this.action.ToString(), "system_idle", m));
+                loggerAdapter.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringFunction(format), this.action.ToString(), "system_idle", meta.Value));
             }
             else
             {
@@ -229,11 +228,10 @@ public static partial class AddonLogFormatters
             }
             else
             {
-                string m = meta.Value;
                 FSharpFunc<string, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s - %s"));
                 // With action "Start" and meta "a: 1;b: 2" this logs "Start - a: 1;b: 2". Unlike
                 // ActionTelemetryLogger, no "system_idle" segment is added here.
-                loggerAdapter.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringFuncBinderAlt(format), this.action.ToString(), m));
+                loggerAdapter.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringFuncBinderAlt(format), this.action.ToString(), meta.Value));
             }
             // The telemetry call is the same in both branches, so logger output format changes
             // never affect what telemetry receives.

@@ -120,8 +120,8 @@ namespace Addon.Common
                 // gives "bytes=1048576-". The offset comes from REQUEST_TYPE.PARTIAL and is
                 // expected to be the size already on disk, so the server sends only the missing
                 // tail.
-                string str = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>(("bytes=%i-"))).Invoke(rangeStart);
-                client.DefaultRequestHeaders.Add("Range", str);
+                string range = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>(("bytes=%i-"))).Invoke(rangeStart);
+                client.DefaultRequestHeaders.Add("Range", range);
                 FSharpMap<string, string> rangeMetaData = new FSharpMap<string, string>(new RangeMetaData(requestGuid, rangeStart, 0, null));
                 FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(rangeMetaData), Utilities.LogLevel.Info);
             }
